@@ -1,0 +1,401 @@
+using System;
+using System.Text;
+
+namespace TalleZa
+{
+    public static class EvneRexAPI_DLL
+    {
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetFirmwareVersion", CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
+        public static unsafe int GetFirmwareVersion(int port, byte* buffer, int bufferSize)
+        {
+            return GetStringSetting(port, buffer, bufferSize, ValtetroAPI.ConfigurableValue.Firmware);
+        }
+
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetMacAddress")]
+        public static unsafe int GetMacAddress(int port, byte* buffer, int bufferSize)
+        {
+            return GetStringSetting(port, buffer, bufferSize, ValtetroAPI.ConfigurableValue.MacAddress);
+
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetSerialNumber")]
+        public static unsafe int GetSerialNumber(int port, byte* buffer, int bufferSize)
+        {
+            return GetStringSetting(port, buffer, bufferSize, ValtetroAPI.ConfigurableValue.SerialNumber);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetFactoryLinearized")]
+        public static bool GetFactoryLinearized(int port)
+        {
+            return GetBooleanSetting(port, ValtetroAPI.ConfigurableValue.FactoryLinearization);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetSensorLinearisationEnabled")]
+        public static bool GetSensorLinearisationEnabled(int port)
+        {
+            return GetBooleanSetting(port, ValtetroAPI.ConfigurableValue.EnableSensorLinearisation);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetSensorLinearisationEnabled")]
+        public static bool SetSensorLinearisationEnabled(int port, bool newValue)
+        {
+            return SetBooleanSetting(port, newValue, ValtetroAPI.ConfigurableValue.EnableSensorLinearisation);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetOutputRangeCurrent")]
+        public static unsafe int GetOutputRangeCurrent(int port, byte* buffer, int bufferSize)
+        {
+            return GetFloatArray(port, buffer, bufferSize, ValtetroAPI.ConfigurableValue.OutputRangeCurrent);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetOutputRangeCurrent")]
+        public static bool SetOutputRangeCurrent(int port, float lowerBorder, float upperBorder)
+        {
+            return SetSetting(port, [lowerBorder, upperBorder], ValtetroAPI.ConfigurableValue.OutputRangeCurrent);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetOutputRangeVoltage")]
+        public static unsafe int GetOutputRangeVoltage(int port, byte* buffer, int bufferSize)
+        {
+            return GetFloatArray(port, buffer, bufferSize, ValtetroAPI.ConfigurableValue.OutputRangeVoltage);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetOutputRangeVoltage")]
+        public static bool SetOutputRangeVoltage(int port, float lowerBorder, float upperBorder)
+        {
+            return SetSetting(port, [lowerBorder, upperBorder], ValtetroAPI.ConfigurableValue.OutputRangeVoltage);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetCarrierAmplitude")]
+        public static float GetCarrierAmplitude(int port)
+        {
+            return GetFloatSetting(port, ValtetroAPI.ConfigurableValue.CarrierAmplitude);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetCarrierAmplitude")]
+        public static bool SetCarrierAmplitude(int port, float newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.CarrierAmplitude);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetCarrierFrequency")]
+        public static float GetCarrierFrequency(int port)
+        {
+            return GetFloatSetting(port, ValtetroAPI.ConfigurableValue.CarrierFrequency);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetCarrierFrequency")]
+        public static bool SetCarrierFrequency(int port, float newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.CarrierFrequency);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetCurrentOutput")]
+        public static bool GetCurrentOutput(int port)
+        {
+            return GetBooleanSetting(port, ValtetroAPI.ConfigurableValue.CurrentOutput);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetCurrentOutput")]
+        public static bool SetCurrentOutput(int port, bool newValue)
+        {
+            return SetBooleanSetting(port, newValue, ValtetroAPI.ConfigurableValue.CurrentOutput);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetAlarmEnabled")]
+        public static bool GetAlarmEnabled(int port)
+        {
+            return GetBooleanSetting(port, ValtetroAPI.ConfigurableValue.EnableAlarm);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetAlarmEnabled")]
+        public static bool SetAlarmEnabled(int port, bool newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.EnableAlarm);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetAlarmThreshold")]
+        public static float GetAlarmThreshold(int port)
+        {
+            return GetFloatSetting(port, ValtetroAPI.ConfigurableValue.AlarmThreshold);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetAlarmThreshold")]
+        public static bool SetAlarmThreshold(int port, float newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.AlarmThreshold);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetSwitchingOutput1Threshold")]
+        public static float GetSwitchingOutput1Threshold(int port)
+        {
+            return GetFloatSetting(port, ValtetroAPI.ConfigurableValue.SwitchingOutput1Threshold);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetSwitchingOutput1Threshold")]
+        public static bool SetSwitchingOutput1Threshold(int port, float newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.SwitchingOutput1Threshold);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetSwitchingOutput1Hysteresis")]
+        public static float GetSwitchingOutput1Hysteresis(int port)
+        {
+            return GetFloatSetting(port, ValtetroAPI.ConfigurableValue.SwitchingOutput1Hysteresis);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetSwitchingOutput1Hysteresis")]
+        public static bool SetSwitchingOutput1Hysteresis(int port, float newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.SwitchingOutput1Hysteresis);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "GetAlarm1Inverted")]
+        public static bool GetAlarm1Inverted(int port)
+        {
+            return GetBooleanSetting(port, ValtetroAPI.ConfigurableValue.InvertOutput1);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "SetAlarm1Inverted")]
+        public static bool SetAlarm1Inverted(int port, bool newValue)
+        {
+            return SetSetting(port, [newValue], ValtetroAPI.ConfigurableValue.InvertOutput1);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandSetStartOfRange")]
+        public static bool CommandSetStartOfRange(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.SetStartOfUserRange);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandSetEndOfRange")]
+        public static bool CommandSetEndOfRange(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.SetEndOfUserRange);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandSetSwitchingOutput1Threshold")]
+        public static bool CommandSetSwitchingOutput1Threshold(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.SetSwitchingOutput1Threshold);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandInvertSwitchingOutput1")]
+        public static bool CommandInvertSwitchingOutput1(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.InvertSwitchingOutput1);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandFactoryReset")]
+        public static bool CommandFactoryReset(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.FactoryReset);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandStartCalibration")]
+        public static bool CommandStartCalibration(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.StartCalibration);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandSetCalibrationPoint")]
+        public static bool CommandSetCalibrationPoint(int port, float position)
+        {
+            return SendCommand(port, position, ValtetroAPI.ValtetroAPICommand.StartCalibration);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandStopCalibration")]
+        public static bool CommandStopCalibration(int port)
+        {
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.StartCalibration);
+        }
+
+        private static ValtetroAPI GetApi(int port)
+        {
+            string comPortString = "COM" + (port);
+            ValtetroAPI testApi = new ValtetroAPI();
+
+            bool testConnected = testApi.Connect(comPortString);
+            if (!testConnected)
+            {
+                Console.WriteLine("Connection failed ");
+                return null;
+            }
+            else
+            {
+                return testApi;
+            }
+        }
+
+        private static bool SetBooleanSetting(int port, bool newValue, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SetParameter(cv, [newValue], ElectronicsChannel.Single);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        private static bool SetSetting(int port, object[] newValue, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SetParameter(cv, newValue, ElectronicsChannel.Single);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        private static bool GetBooleanSetting(int port, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.GetParameter<bool>(cv);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static float GetFloatSetting(int port, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                float returnValue = testApi.GetParameter<float>(cv);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return float.NaN;
+            }
+        }
+        private static unsafe int GetStringSetting(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                string returnValue = testApi.GetParameter<string>(cv);
+                int requiredLength = Encoding.UTF8.GetByteCount(returnValue) + 1;
+
+                if ((nint)buffer == 0 || bufferSize < requiredLength)
+                {
+                    testApi.Disconnect();
+                    return requiredLength;
+                }
+
+                int bytesWritten = Encoding.UTF8.GetBytes(returnValue, new Span<byte>(buffer, bufferSize));
+
+                buffer[bytesWritten] = 0;
+
+                testApi.Disconnect();
+                return bytesWritten;
+            }
+            catch (Exception)
+            {
+                Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
+                return -1;
+            }
+        }
+
+        private static unsafe int GetFloatArray(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                float[] returnValue = testApi.GetParameter<float[]>(cv);
+                int requiredLength = 8;
+
+                if ((nint)buffer == 0 || bufferSize < requiredLength)
+                {
+                    testApi.Disconnect();
+                    return requiredLength;
+                }
+
+                buffer[0] = (byte)returnValue[0];
+                buffer[1] = (byte)returnValue[1];
+
+                testApi.Disconnect();
+                return 2;
+            }
+            catch (Exception)
+            {
+                Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
+                return -1;
+            }
+        }
+
+        private static bool SendCommand(int port, ValtetroAPI.ValtetroAPICommand cmd)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SendCommand(cmd);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        private static bool SendCommandWithoutDisconnect(int port, ValtetroAPI.ValtetroAPICommand cmd)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SendCommand(cmd);
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+        private static bool SendCommand(int port, float position, ValtetroAPI.ValtetroAPICommand cmd)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SendCommand(cmd, position);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static bool SetNumCalibPoints(int port, int calibPoints, float distance)
+        {
+            try
+            {
+                ValtetroAPI testApi = GetApi(port);
+                bool returnValue = testApi.SetCalibrationParameters(calibPoints, distance);
+                testApi.Disconnect();
+                return returnValue;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,6 +1,8 @@
 using System;
 using System.Text;
 
+[assembly: System.Runtime.CompilerServices.DisableRuntimeMarshalling]
+
 namespace TalleZa
 {
     public static class EvneRexAPI_DLL

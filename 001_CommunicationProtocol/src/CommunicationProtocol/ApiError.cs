@@ -99,5 +99,23 @@ namespace TalleZa
         /// </summary>
         [Description("No specific error given")]
         DEFAULT,
+
+        /// <summary>
+        /// A check failed for which no error was handed
+        /// </summary>
+        [Description("A check failed without a specific error")]
+        FALLBACK,
+
+        /// <summary>
+        /// The connection was closed because it was lost
+        /// </summary>
+        [Description("The connection was terminated")]
+        CONNECTION_WAS_TERMINATED,
+
+        /// <summary>
+        /// The hardware did not acknowledge the request
+        /// </summary>
+        [Description("The acknowledgement of the hardware was malformed")]
+        BAD_ACK,
     }
 }

@@ -6,15 +6,15 @@ namespace TalleZa
 {
     public static class EvneRexAPI_ErrorHandler
     {
-        public static ValidationResult Check(bool[] predicates, API_Error[] potentialErrors, bool consoleOutput = false, [CallerFilePath] string fp = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
+        public static ValidationResult Check(bool[] checks, API_Error[] @throw, bool consoleOutput = false, [CallerFilePath] string fp = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
         {
             ValidationResult result = new();
 
-            for (int i = 0; i < predicates.Length; i++)
+            for (int i = 0; i < checks.Length; i++)
             {
-                if (!predicates[i])
+                if (!checks[i])
                 {
-                    API_Error e = i < potentialErrors.Length ? potentialErrors[i] : API_Error.FALLBACK;
+                    API_Error e = i < @throw.Length ? @throw[i] : API_Error.FALLBACK;
                     result.AddError(e);
                 }
             }
@@ -24,10 +24,10 @@ namespace TalleZa
             }
             return result;
         }
-        public static ValidationResult Check(bool[] predicates, API_Error[] potentialErrors, out API_Error error, bool consoleOutput = false, [CallerFilePath] string fp = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
+        public static ValidationResult Check(bool[] checks, API_Error[] @throw, out API_Error @out, bool consoleOutput = false, [CallerFilePath] string fp = "", [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
         {
-            ValidationResult check = Check(predicates, potentialErrors, consoleOutput, fp, memberName, lineNumber);
-            error = check.IsValid ? API_Error.NO_ERROR : check.Errors.FirstOrDefault();
+            ValidationResult check = Check(checks, @throw, consoleOutput, fp, memberName, lineNumber);
+            @out = check.IsValid ? API_Error.NO_ERROR : check.Errors.FirstOrDefault();
             return check;
         }
 

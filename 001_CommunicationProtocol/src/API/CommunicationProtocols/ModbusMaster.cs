@@ -14,8 +14,8 @@ namespace TalleZa
         public Dictionary<OPCode, OPCode> RequestResponses { get; } = new()
         {
             { OPCode.COMMAND, OPCode.COMMAND },
-            { OPCode.SEND_JSON, OPCode.ANSWER_JSON },
-            { OPCode.ANSWER_STATUS, OPCode.ANSWER_STATUS },
+            { OPCode.SEND_JSON, OPCode.SEND_JSON },
+            { OPCode.ACCEPT, OPCode.ACCEPT },
         };
         private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private byte _deviceAdress;
@@ -238,13 +238,13 @@ namespace TalleZa
 
             switch ((OPCode)response[0])
             {
-                case OPCode.ANSWER_JSON:
+                case OPCode.SEND_JSON:
                     lengthOfJSON = CheckACK(response, out API_Error error);
                     return lengthOfJSON > 0 && error == API_Error.NO_ERROR;
-                case OPCode.ANSWER_STATUS:
+                case OPCode.ACCEPT:
                     lengthOfJSON = 0;
                     return true;
-                case OPCode.NACK:
+                case OPCode.DENY:
                     lengthOfJSON = 0;
                     return false;
                 default:

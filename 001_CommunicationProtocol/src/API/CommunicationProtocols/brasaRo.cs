@@ -13,8 +13,8 @@ namespace TalleZa
         public Dictionary<OPCode, OPCode> RequestResponses { get; } = new()
         {
             { OPCode.COMMAND, OPCode.COMMAND },
-            { OPCode.SEND_JSON, OPCode.ANSWER_JSON },
-            { OPCode.ANSWER_STATUS, OPCode.ANSWER_STATUS },
+            { OPCode.SEND_JSON, OPCode.SEND_JSON },
+            { OPCode.ACCEPT, OPCode.ACCEPT },
         };
 
         public ReadOnlyMemory<byte> CreateOPCodePackage(OPCode opc)
@@ -74,16 +74,16 @@ namespace TalleZa
             lengthOfJSON = -1;
             switch ((OPCode)response[0])
             {
-                case OPCode.ANSWER_JSON:
+                case OPCode.SEND_JSON:
                     lengthOfJSON = ParseDataLength(response, out API_Error error);
                     return lengthOfJSON > 0 && error == API_Error.NO_ERROR;
-                case OPCode.ANSWER_STATUS:
+                case OPCode.ACCEPT:
                     lengthOfJSON = 0;
                     return true;
-                case OPCode.NACK:
+                case OPCode.DENY:
                     lengthOfJSON = 0;
                     return false;
-                case OPCode.UPDATE_DATA:
+                case OPCode.STREAM_PACKET:
                     lengthOfJSON = ParseDataLength(response, out API_Error _);
                     return lengthOfJSON>0;
                 default:

@@ -87,7 +87,7 @@ namespace TalleZa
 
             if (!result.IsValid) return  false;
 
-            result = EvneRexAPI_ErrorHandler.Check(checks: new[] { buffer[0] == (byte)OPCode.PACKET_EXPECTED, 
+            result = EvneRexAPI_ErrorHandler.Check(checks: new[] { buffer[0] == (byte)OPCode.SEND_JSON, 
                                                                  _communicationProtocol.ParseHeader(buffer, out int nextPackageSize), 
                                                                  nextPackageSize > 0 },
                 @throw: new[] { API_Error.WRONG_BYTES, API_Error.COMMAND_MALFORMED, API_Error.JSON_NULL });

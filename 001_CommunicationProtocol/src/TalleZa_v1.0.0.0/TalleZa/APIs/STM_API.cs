@@ -31,7 +31,7 @@ namespace TalleZa
             if (!validationResult.IsValid)
                 return false;
 
-            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { recv[0] == (byte)OPCode.CONFIRM }, new[] { API_Error.WRONG_BYTES });
+            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { recv[0] == (byte)OPCode.KEEP_ALIVE }, new[] { API_Error.WRONG_BYTES });
             if (!validationResult.IsValid)
             {
                 error = validationResult.Errors.FirstOrDefault(API_Error.DEFAULT);
@@ -49,7 +49,7 @@ namespace TalleZa
                 return false;
 
             int bytesToRead = 0;
-            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { (recv[0] == (byte)OPCode.RESPONSE_WITH_DATA) || _communicationProtocol.ParseHeader(recv, out bytesToRead) || bytesToRead > 0 }, new[] { API_Error.WRONG_BYTES, API_Error.COMMAND_MALFORMED, API_Error.JSON_NULL });
+            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { (recv[0] == (byte)OPCode.SEND_JSON) || _communicationProtocol.ParseHeader(recv, out bytesToRead) || bytesToRead > 0 }, new[] { API_Error.WRONG_BYTES, API_Error.COMMAND_MALFORMED, API_Error.JSON_NULL });
             if (!validationResult.IsValid)
             {
                 error = validationResult.Errors.FirstOrDefault(API_Error.DEFAULT);

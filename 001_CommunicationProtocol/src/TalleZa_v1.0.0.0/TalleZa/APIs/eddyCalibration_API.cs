@@ -11,10 +11,10 @@ namespace TalleZa
 
         public Dictionary<Payload, string> calibrationPointNames = new Dictionary<Payload, string>()
         {
-            { Payload.CALIB_HARD, "numberOfCalibrationPoints" },
-            { Payload.CALIBRATE_OUTPUT_VOLTAGE, "numberOfVoltagePoints" },
-            { Payload.CALIBRATE_CURRENT_OUTPUT, "numberOfCurrentPoints" },
-            { Payload.CALIBRATE_RAW_ADC, "numberOfADCPoints" }
+            { Payload.StartCalibration, "numberOfCalibrationPoints" },
+            { Payload.StartOutputVoltageCalibration, "numberOfVoltagePoints" },
+            { Payload.StartOutputCurrentCalibration, "numberOfCurrentPoints" },
+            { Payload.StartInputADCCalibration, "numberOfADCPoints" }
         };
 
         public eddyCalibration_API()

@@ -1,0 +1,22 @@
+using TalleZa;
+using Xunit;
+
+namespace Tests
+{
+    public class LoggerServiceTests
+    {
+        [Fact]
+        public void FailedChecksAreSavedToTheErrorLog()
+        {
+            var result = EvneRexAPI_ErrorHandler.Check([true, false], [API_Error.EMPTY_PARAMETER, API_Error.WRONG_PARAMETER], out API_Error error);
+
+            Assert.False(result.IsValid);
+            Assert.Equal(API_Error.WRONG_PARAMETER, error);
+
+            LoggerService.SaveErrorLogToFile();
+            string log = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "errorLog.txt"));
+            Assert.Contains("The parameter violats the logical rules", log);
+            Assert.DoesNotContain("The parameter handed to the function was empty", log);
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System.Diagnostics;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the device stand-in (stubs/DeviceStandIn) as its own process for one test class and collects what it prints
+    /// </summary>
+    internal sealed class StandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly List<string> _lines = new();
+        private readonly TaskCompletionSource _ready = new();
+
+        public StandIn(params string[] arguments)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "DeviceStandIn.dll"));
+            foreach (string argument in arguments)
+                info.ArgumentList.Add(argument);
+            _process = Process.Start(info)!;
+            _process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (_lines) _lines.Add(e.Data);
+                _ready.TrySetResult();
+            };
+            _process.BeginOutputReadLine();
+            if (!_ready.Task.Wait(TimeSpan.FromSeconds(20)))
+                throw new TimeoutException("The device stand-in did not start");
+        }
+
+        /// <summary>
+        /// The lines the stand-in printed so far
+        /// </summary>
+        public string[] Lines
+        {
+            get { lock (_lines) return _lines.ToArray(); }
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+    }
+}

@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using TalleZa;
 using Xunit;
 
@@ -13,6 +14,47 @@ namespace Tests
             Assert.True(api.Connect(false, out API_Error error));
             Assert.Equal("1.0.0", api.GetInfoDictionary(out _)["firmwareVersion"]);
             Assert.Equal(16, api.GetCommands(out _)["setStartOfFactoryRange__h_"]);
+        }
+
+        [Fact]
+        public void CommandsAreAnsweredWithTheDescription()
+        {
+            var api = new EvneRexAPI("", transportProtocol: TransportProtocol.InMemory);
+            Assert.True(api.Connect(false, out _));
+            int changes = 0;
+            api.HaveSettingsChangedEvent += (_, _) => changes++;
+
+            Assert.Equal(API_Error.NO_ERROR, api.SendCommand("setStartOfRange"));
+            Assert.Equal(API_Error.NO_ERROR, api.SendCommand("setCalibrationPoint__h_", 1.5f));
+            Assert.Equal(API_Error.NO_ERROR, api.SendCommand((byte)7));
+            Assert.Equal(3, changes);
+            Assert.Equal(API_Error.COMMAND_MALFORMED, api.SendCommand("noSuchCommand"));
+        }
+
+        [Fact]
+        public void StreamsPacketsLaidOutAsTheStreamInfoSays()
+        {
+            var channel = Channel.CreateUnbounded<Packet>();
+            var api = new EvneRexAPI("", channel, transportProtocol: TransportProtocol.InMemory, communicationProtocol: CommunicationProtocol.brasaRo);
+            Assert.True(api.Connect(false, out _));
+
+            var layout = api.GetStreamingDictionary(out API_Error error);
+            Assert.Equal(["timestamp", "distance"], layout.Keys);
+            Assert.Equal([typeof(uint), typeof(float)], layout.Values.Select(v => v.t));
+
+            api.SetStreamingSamplingRate(20);
+            bool stopped = false;
+            Assert.True(api.StartStreaming((_, _) => stopped = true, out error));
+            Thread.Sleep(1000);
+            api.StopStreaming();
+
+            Assert.True(stopped);
+            var packets = new List<Packet>();
+            while (channel.Reader.TryRead(out Packet packet))
+                packets.Add(packet);
+            Assert.InRange(packets.Count, 12, 21);
+            Assert.All(packets, p => Assert.Equal(8, p.content.Length));
+            Assert.Equal(1, BitConverter.ToSingle(packets[0].content, 4));
         }
     }
 }

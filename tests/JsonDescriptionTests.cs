@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using TalleZa;
 using Xunit;
 
@@ -30,6 +31,27 @@ namespace Tests
             Assert.Equal([SettingTag.Hidden], settings["secret__h_"].Tags);
             Assert.Equal(SettingCardinality.Array, settings["range"].SettingCardinality);
             Assert.Equal([0.0, 10.0], settings["range"].Values);
+        }
+
+        [Fact]
+        public void SettingsListsTurnIntoJsonAndBack()
+        {
+            var api = new EvneRexAPI("", transportProtocol: TransportProtocol.InMemory);
+            Assert.True(api.ParseJsonStringToJson(Description, out _));
+
+            string text = api.ParseSettingsListToString(api.GetSettings(out _), out API_Error error);
+            Assert.Equal(2.5, (double)JsonNode.Parse(text)!["Settings"]!["gain"]!);
+            Assert.Equal("", api.ParseSettingsListToString([], out error));
+            Assert.Equal(API_Error.EMPTY_PARAMETER, error);
+
+            List<Setting> updated = api.ParseJsonStringToSettingsList("{\"Settings\": {\"gain\": 4}}", "Settings", out error);
+            Assert.Equal(API_Error.NO_ERROR, error);
+            Assert.Equal(4.0, updated.Single(s => s.Name == "gain").SelectedItem);
+            Assert.Equal(4.0, api.GetSettings(out _).Single(s => s.Name == "gain").SelectedItem);
+
+            Assert.Equal(2.5, api.GetInitialSettingList(out error, ElectronicsChannel.Single).Single(s => s.Name == "gain").SelectedItem);
+            Assert.True(api.ResetSettings(out error));
+            Assert.Equal(2.5, api.GetSettings(out _).Single(s => s.Name == "gain").SelectedItem);
         }
 
         [Fact]

@@ -15,8 +15,8 @@ namespace Tests
 
             LoggerService.SaveErrorLogToFile();
             string log = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "errorLog.txt"));
-            Assert.Contains("The parameter violats the logical rules", log);
-            Assert.DoesNotContain("The parameter handed to the function was empty", log);
+            Assert.Contains("in classLoggerServiceTests :  The parameter violats the logical rules", log);
+            Assert.DoesNotContain("in classLoggerServiceTests :  The parameter handed to the function was empty", log);
         }
     }
 }

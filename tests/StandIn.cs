@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using Xunit;
+
+// EvneRexAPI's streaming loop keeps a core busy while it runs: on a small machine, tests that stream or wait on timing
+// get no time in parallel, so the tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {

@@ -99,7 +99,7 @@ namespace DeviceStandIn
                 byte[] payload = new byte[header[1] | header[2] << 8];
                 stream.ReadExactly(payload);
                 byte[]? reply = Answer(header[0], payload);
-                Console.WriteLine($"brasaRo opcode {header[0]} with {payload.Length} bytes {Convert.ToHexString(payload.Take(5).ToArray())} -> "
+                Console.WriteLine($"brasaRo opcode {header[0]} with {payload.Length} bytes [{Convert.ToHexString(payload.Take(5).ToArray())}] -> "
                                   + (reply == null ? "no reply" : $"opcode {reply[0]} with {reply.Length - 3} bytes"));
                 if (reply != null)
                 {

@@ -98,7 +98,7 @@ namespace TalleZa
                     byte[] package = GetStreamingPackage();
                     byte[] head2 = new byte[] { (byte)OPCode.STREAM_PACKET, (byte)((uint)package.Length & 0xFF), (byte)((uint)package.Length >> 8 & 0xFF) };
                     PublishReceived(head2);
-                    PublishReceived(package);
+                    if (package.Length > 0) PublishReceived(package);
                     break;
                 default:
                     PublishReceived(bytes);
@@ -198,7 +198,7 @@ namespace TalleZa
             for (int i = 0; i < stream_info.Count; i++)
             {
 
-                JsonObject? Node_JsonObj_Element = stream_info[i].AsObject();
+                JsonObject? Node_JsonObj_Element = stream_info.GetAt(i).Value.AsObject();
 
                 if (Node_JsonObj_Element == null) continue;
                 string name = "";

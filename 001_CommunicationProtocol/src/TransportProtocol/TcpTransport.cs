@@ -27,14 +27,47 @@ namespace TalleZa
             _host = host;
             _port = port;
             _client = new TcpClient();
-            _stream = _client.GetStream();
         }
 
         public override bool OpenPort(out API_Error error, CancellationToken ct = default)
         {
             error = API_Error.NO_ERROR;
             _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            try
+            {
+                _client.Connect(_host, _port);
+                _stream = _client.GetStream();
+                _stream.ReadTimeout = 5000; // as long as SerialTransport waits for its bytes
+                IsPortOpen = true;
+            }
+            catch (Exception e)
+            {
+                _log?.LogError(e.Message);
+                error = API_Error.PORT_CLOSED;
+                return false;
+            }
             return true;
+        }
+
+        /// <summary>
+        /// Reads exactly <paramref name="numberOfBytes"/> bytes from the stream, waiting at most the read timeout
+        /// </summary>
+        public override byte[] ReadExactly(int numberOfBytes, out API_Error error)
+        {
+            if (EvneRexAPI_ErrorHandler.Check(new bool[] { IsPortOpen }, new API_Error[] { API_Error.PORT_CLOSED }, out error, false).IsValid == false)
+                return Array.Empty<byte>();
+            byte[] buffer = new byte[numberOfBytes];
+            try
+            {
+                _stream.ReadExactly(buffer);
+            }
+            catch (IOException e)
+            {
+                _log?.LogError(e.Message);
+                error = API_Error.NO_BYTES;
+                return Array.Empty<byte>();
+            }
+            return buffer;
         }
         private async Task RunReadLoop(CancellationToken ct)
         {

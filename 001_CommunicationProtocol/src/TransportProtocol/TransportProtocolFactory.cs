@@ -7,7 +7,8 @@ namespace TalleZa
             switch (transportProtocol)
             {
                 case TransportProtocol.TCP:
-                    return new TcpTransport("", 0);
+                    string[] hostAndPort = port.Split(':');
+                    return new TcpTransport(hostAndPort[0], int.Parse(hostAndPort[1]));
                 case TransportProtocol.Serial:
                     return new SerialTransport(port, baudRate);
             }

@@ -328,7 +328,7 @@ namespace TalleZa
 
             for (int i = 0; i < obj.Count; i++)
             {
-                JsonObject node = obj[i].AsObject();
+                JsonObject node = obj.GetAt(i).Value.AsObject();
 
                 if (node == null)
                     continue;

@@ -123,7 +123,7 @@ namespace TalleZa
         {
             _mutex.WaitOne();
             API_Error error = API_Error.NO_ERROR;
-            _ = Task.Run(() => error = _transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(OPCode.CLOSE)));
+            error = _transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(OPCode.CLOSE));
 
             ValidationResult result = EvneRexAPI_ErrorHandler.Check(checks: new[] { error == API_Error.NO_ERROR }, 
                 @throw: new[] { API_Error.PORT_CLOSED },
@@ -161,10 +161,10 @@ namespace TalleZa
             // Sends the request
             if (value != null)
             {
-                _ = Task.Run(() => error = _transportProtocol.Send(_communicationProtocol.CreateCommandPackage(command, (float)value)));
+                error = _transportProtocol.Send(_communicationProtocol.CreateCommandPackage(command, (float)value));
             }else
             {
-                _ = Task.Run(() => error = _transportProtocol.Send(_communicationProtocol.CreateCommandPackage(command)));
+                error = _transportProtocol.Send(_communicationProtocol.CreateCommandPackage(command));
             }
 
             if (error == API_Error.NO_ERROR)

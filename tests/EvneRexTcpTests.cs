@@ -1,0 +1,46 @@
+using System.Threading.Channels;
+using TalleZa;
+using Xunit;
+
+namespace Tests
+{
+    public class EvneRexTcpTests : IDisposable
+    {
+        private readonly StandIn _device = new("--tcp", "50231");
+
+        public void Dispose() => _device.Dispose();
+
+        [Fact]
+        public void ConnectsCommandsSendsJsonAndStreamsOverTcp()
+        {
+            var channel = Channel.CreateUnbounded<Packet>();
+            var api = new EvneRexAPI("127.0.0.1:50231", channel, transportProtocol: TransportProtocol.TCP, communicationProtocol: CommunicationProtocol.brasaRo);
+
+            Assert.True(api.Connect(false, out API_Error error));
+            Assert.Equal("EVX-0001", api.GetInfoDictionary(out _)["serialNumber"]);
+            Assert.Equal(API_Error.NO_ERROR, api.SendCommand("factoryReset"));
+            Assert.True(api.UpdateSingularSetting("alarmThreshold", [0.8]));
+            Assert.Equal(API_Error.NO_ERROR, api.SendJson());
+            Assert.Equal("0.8", api.GetJsonElementByPropertyName("alarmThreshold", ElectronicsChannel.Single));
+            Assert.Contains(_device.Lines, line => line.StartsWith("brasaRo opcode 2 with"));
+
+            api.SetStreamingSamplingRate(50);
+            Assert.True(api.StartStreaming((_, _) => { }, out error));
+            Thread.Sleep(500);
+            api.StopStreaming();
+            Assert.InRange(channel.Reader.Count, 15, 26);
+
+            Assert.Equal(API_Error.NO_ERROR, api.ClosePort(DisconnectReason.ManualDisconnect));
+            Assert.False(api.IsPortOpen());
+        }
+
+        [Fact]
+        public void ConnectWithoutADeviceGivesPortClosed()
+        {
+            var api = new EvneRexAPI("127.0.0.1:50239", transportProtocol: TransportProtocol.TCP);
+
+            Assert.False(api.Connect(false, out API_Error error));
+            Assert.Equal(API_Error.PORT_CLOSED, error);
+        }
+    }
+}

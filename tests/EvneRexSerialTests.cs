@@ -33,7 +33,7 @@ namespace Tests
             Assert.Equal(API_Error.NO_ERROR, _api.SendCommand((byte)Payload.FactoryReset));
             Assert.Equal(API_Error.NO_ERROR, _api.SendCommand((byte)Payload.SetCalibrationPoint, 1.25f));
             Assert.Equal(4, changes);
-            Assert.Contains(_device.Lines, line => line.StartsWith("brasaRo opcode 5 with 5 bytes [050000A03F]"));
+            Assert.True(_device.Saw("brasaRo opcode 5 with 5 bytes [050000A03F]"));
 
             Assert.Equal(API_Error.COMMAND_MALFORMED, _api.SendCommand("noSuchCommand"));
             Assert.Equal(API_Error.COMMAND_MALFORMED, _api.SendCommand((byte)99));

@@ -22,7 +22,7 @@ namespace Tests
             Assert.True(api.UpdateSingularSetting("alarmThreshold", [0.8]));
             Assert.Equal(API_Error.NO_ERROR, api.SendJson());
             Assert.Equal("0.8", api.GetJsonElementByPropertyName("alarmThreshold", ElectronicsChannel.Single));
-            Assert.Contains(_device.Lines, line => line.StartsWith("brasaRo opcode 2 with"));
+            Assert.True(_device.Saw("brasaRo opcode 2 with"));
 
             api.SetStreamingSamplingRate(50);
             Assert.True(api.StartStreaming((_, _) => { }, out error));

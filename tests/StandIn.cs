@@ -42,6 +42,12 @@ namespace Tests
             get { lock (_lines) return _lines.ToArray(); }
         }
 
+        /// <summary>
+        /// Waits up to five seconds for a printed line that starts with <paramref name="start"/>
+        /// </summary>
+        public bool Saw(string start)
+            => SpinWait.SpinUntil(() => Lines.Any(line => line.StartsWith(start)), TimeSpan.FromSeconds(5));
+
         public void Dispose()
         {
             _process.Kill();

@@ -205,13 +205,13 @@ namespace TalleZa
         [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandSetCalibrationPoint")]
         public static bool CommandSetCalibrationPoint(int port, float position)
         {
-            return SendCommand(port, position, ValtetroAPI.ValtetroAPICommand.StartCalibration);
+            return SendCommand(port, position, ValtetroAPI.ValtetroAPICommand.SetClibrationPoint);
         }
 
         [System.Runtime.InteropServices.UnmanagedCallersOnly(EntryPoint = "CommandStopCalibration")]
         public static bool CommandStopCalibration(int port)
         {
-            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.StartCalibration);
+            return SendCommand(port, ValtetroAPI.ValtetroAPICommand.StopCalibration);
         }
 
         private static ValtetroAPI GetApi(int port)

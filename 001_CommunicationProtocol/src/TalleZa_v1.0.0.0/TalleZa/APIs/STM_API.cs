@@ -49,7 +49,7 @@ namespace TalleZa
                 return false;
 
             int bytesToRead = 0;
-            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { (recv[0] == (byte)OPCode.SEND_JSON) || _communicationProtocol.ParseHeader(recv, out bytesToRead) || bytesToRead > 0 }, new[] { API_Error.WRONG_BYTES, API_Error.COMMAND_MALFORMED, API_Error.JSON_NULL });
+            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { recv[0] == (byte)OPCode.SEND_JSON, _communicationProtocol.ParseHeader(recv, out bytesToRead), bytesToRead > 0 }, new[] { API_Error.WRONG_BYTES, API_Error.COMMAND_MALFORMED, API_Error.JSON_NULL });
             if (!validationResult.IsValid)
             {
                 error = validationResult.Errors.FirstOrDefault(API_Error.DEFAULT);
@@ -185,8 +185,10 @@ namespace TalleZa
                     
                     if (_communicationProtocol.ParseHeader(recv, out int bytesToRead))
                     {
+                        if (bytesToRead > 0)
+                            _jsonManager.ByteArray2JSON(_transportProtocol.ReadExactly(bytesToRead, out error), out error);
                         _mutex.ReleaseMutex();
-                        return true; 
+                        return error == API_Error.NO_ERROR; 
                     }
 
                     _mutex.ReleaseMutex();
@@ -337,7 +339,7 @@ namespace TalleZa
 
         public string GetJsonElementByPropertyName(string propertyName)
         {
-            return _jsonManager.GetJsonElementByPropertyName(propertyName, null, ElectronicsChannel.Single);
+            return _jsonManager.SearchRootJson(propertyName, null, ElectronicsChannel.Single);
         }
 
         /// <summary>

@@ -520,7 +520,7 @@ namespace TalleZa
                                                 },
                                               out error);
 
-            return settingsDictionary.Values.ToArray()[(int)channel];
+            return settingsDictionary.Values.ToArray()[GetChannelIndex(channel)];
         }
 
         /// <summary>
@@ -666,7 +666,7 @@ namespace TalleZa
 
                 if(header == "Settings")
                 {
-                    var objectReferenceNames = GetNumberOfChannels() > 1 ? "Settings__ch" + ((int)channel + 1) + "_" : "Settings";
+                    var objectReferenceNames = GetNumberOfChannels() > 1 ? "Settings__ch" + (int)channel + "_" : "Settings";
 
                     foreach (Setting setting in settings)
                     {
@@ -683,7 +683,7 @@ namespace TalleZa
                 } 
                 else if (header.Contains("Linearisation"))
                 {
-                    var objectReferenceNames = GetNumberOfChannels() > 1 ? "Linearisation__h_ch" + GetChannelIndex(channel) + "_" : "Linearisation__h_";
+                    var objectReferenceNames = GetNumberOfChannels() > 1 ? "Linearisation__h_ch" + (int)channel + "_" : "Linearisation__h_";
 
                     foreach (Setting setting in settings)
                     {
@@ -696,7 +696,7 @@ namespace TalleZa
                         }
                     }
 
-                    return _linearisationData.Values.ToArray()[(int)channel];
+                    return _linearisationData.Values.ToArray()[GetChannelIndex(channel)];
                 } else
                 {
                     return settings;

@@ -192,7 +192,8 @@ namespace DeviceStandIn
                 byte[] data = function is 5 or 6 ? head[4..] : body.Length > 2 ? body[1..^2] : [];
                 Console.WriteLine($"Modbus unit {unit} function {function} address {address} count {(function is 5 or 6 ? 1 : count)} data {Convert.ToHexString(data)}");
 
-                switch (function)
+                bool legalAddress = function is 5 or 6 || address + count <= 0x10000;
+                switch (legalAddress ? function : 0)
                 {
                     case 5: coils[address] = head[4] == 0xFF; break;
                     case 6:
@@ -205,7 +206,7 @@ namespace DeviceStandIn
                 if (unit != 1)
                     continue;
 
-                byte[] reply = function switch
+                byte[] reply = !legalAddress ? [unit, (byte)(function | 0x80), 2] : function switch
                 {
                     1 or 2 => [unit, function, (byte)((count + 7) / 8), .. Pack(coils.AsSpan(address, count))],
                     3 or 4 => [unit, function, (byte)(2 * count), .. registers.AsSpan(2 * address, 2 * count)],

@@ -40,7 +40,7 @@ namespace TalleZa
         protected APIBase(string serialPort, CommunicationProtocol communicationProtocol, TransportProtocol transportProtocol)
         {
             _mutex = new Mutex();
-            _communicationProtocol = CommunicationProtocolFactory.CreateCommunicationProtocol(communicationProtocol);
+            _communicationProtocol = CommunicationProtocolFactory.CreateCommunicationProtocol(communicationProtocol, serialPort);
             _transportProtocol = TransportProtocolFactory.CreateTransportProtocol(transportProtocol, serialPort, 9600);
             _jsonManager = new JsonManager();
             ConnectionDead += ConnectionDeadEventInitializer;

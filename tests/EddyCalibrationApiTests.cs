@@ -53,7 +53,8 @@ namespace Tests
             Assert.True(_api.SendCommand((byte)16));
             Assert.False(_api.SendCommand("noSuchCommand"));
 
-            _api.UpdateJson("switchingOutput1Hysteresis", [0.3]);
+            Assert.True(_api.UpdateJson("switchingOutput1Hysteresis", [0.3]));
+            Assert.False(_api.UpdateJson("noSuchSetting", [0.3]));
             Assert.True(_api.SendJson());
             Assert.Equal(API_Error.NO_ERROR, _api.TerminateConnection());
             Assert.Equal(API_Error.NO_ERROR, _api.Setup(Port));

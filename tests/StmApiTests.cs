@@ -56,6 +56,7 @@ namespace Tests
             Assert.Equal(API_Error.NO_ERROR, _api.SendOPCode(OPCode.SEND_JSON));
             Assert.Equal("EVX-0001", _api.GetJsonElementByPropertyName("serialNumber"));
             Assert.Equal(API_Error.WRONG_BYTES, _api.SendOPCode(OPCode.COMMAND));
+            Assert.Equal(API_Error.NO_ERROR, _api.SendOPCode(OPCode.KEEP_ALIVE));
         }
 
         [Fact]

@@ -16,6 +16,7 @@ namespace TalleZa
             { OPCode.COMMAND, OPCode.COMMAND },
             { OPCode.SEND_JSON, OPCode.SEND_JSON },
             { OPCode.ACCEPT, OPCode.ACCEPT },
+            { OPCode.KEEP_ALIVE, OPCode.KEEP_ALIVE },
         };
         private readonly Microsoft.Extensions.Logging.ILogger _logger;
         private byte _deviceAdress;

@@ -15,6 +15,7 @@ namespace TalleZa
             { OPCode.COMMAND, OPCode.COMMAND },
             { OPCode.SEND_JSON, OPCode.SEND_JSON },
             { OPCode.ACCEPT, OPCode.ACCEPT },
+            { OPCode.KEEP_ALIVE, OPCode.KEEP_ALIVE },
         };
 
         public ReadOnlyMemory<byte> CreateOPCodePackage(OPCode opc)

@@ -156,7 +156,7 @@ namespace TalleZa
                     setting.Values = updatedValue;
                 }
 
-                _evneRexAPI.SetSettings(settingList, out API_Error api_error, channel);
+                return _evneRexAPI.SetSettings(settingList, out API_Error api_error, channel);
             }
 
             return false;

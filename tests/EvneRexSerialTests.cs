@@ -78,6 +78,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AfterAFailedSendAnotherThreadStillGetsItsAnswer()
+        {
+            Assert.True(_api.Connect(false, out _));
+            _device.Dispose();
+            Thread.Sleep(500);
+
+            Assert.NotEqual(API_Error.NO_ERROR, _api.SendCommand("factoryReset"));
+            API_Error answer = API_Error.NO_ERROR;
+            var other = new Thread(() => answer = _api.SendCommand("factoryReset")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(TimeSpan.FromSeconds(10)));
+            Assert.NotEqual(API_Error.NO_ERROR, answer);
+        }
+
+        [Fact]
         public void DisconnectKeepsThePortOpenAndClosePortClosesIt()
         {
             Assert.True(_api.Connect(false, out _));

@@ -35,6 +35,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ThePortClosesAndOpensAgain()
+        {
+            var api = new STM_API("127.0.0.1:50231", CommunicationProtocol.brasaRo, TransportProtocol.TCP);
+
+            Assert.Equal(API_Error.NO_ERROR, api.OpenPort(out _));
+            Assert.True(api.ClosePort(out _));
+            Assert.Equal(API_Error.NO_ERROR, api.OpenPort(out _));
+            Assert.True(api.Connect(false, out _));
+        }
+
+        [Fact]
         public void ConnectWithoutADeviceGivesPortClosed()
         {
             var api = new EvneRexAPI("127.0.0.1:50239", transportProtocol: TransportProtocol.TCP);

@@ -14,6 +14,8 @@ namespace Tests
             Assert.True(api.Connect(false, out API_Error error));
             Assert.Equal("1.0.0", api.GetInfoDictionary(out _)["firmwareVersion"]);
             Assert.Equal(16, api.GetCommands(out _)["setStartOfFactoryRange__h_"]);
+            Assert.Equal(API_Error.NO_ERROR, api.ClosePort(DisconnectReason.ManualDisconnect));
+            Assert.True(api.Connect(false, out error));
         }
 
         [Fact]
@@ -55,6 +57,21 @@ namespace Tests
             Assert.InRange(packets.Count, 12, 21);
             Assert.All(packets, p => Assert.Equal(8, p.content.Length));
             Assert.Equal(1, BitConverter.ToSingle(packets[0].content, 4));
+        }
+
+        [Fact]
+        public void ACommandAfterStreamingReadsItsOwnReply()
+        {
+            var api = new EvneRexAPI("", Channel.CreateUnbounded<Packet>(), transportProtocol: TransportProtocol.InMemory, communicationProtocol: CommunicationProtocol.brasaRo);
+            Assert.True(api.Connect(false, out _));
+
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.True(api.StartStreaming((_, _) => { }, out _));
+                Thread.Sleep(20);
+                api.StopStreaming();
+                Assert.Equal(API_Error.NO_ERROR, api.SendCommand("setStartOfRange"));
+            }
         }
     }
 }

@@ -66,6 +66,9 @@ namespace Tests
 
             Assert.True(api.DebugConnect(out API_Error error));
             Assert.Equal("1.0.0", api.GetJsonElementByPropertyName("firmwareVersion"));
+            Assert.True(api.ClosePort(out _));
+            Assert.Equal(API_Error.NO_ERROR, api.OpenPort(out _));
+            Assert.True(api.IsPortOpen());
         }
     }
 }

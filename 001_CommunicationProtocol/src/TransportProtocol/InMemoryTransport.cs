@@ -28,6 +28,8 @@ namespace TalleZa
         public override bool OpenPort(out API_Error error, CancellationToken ct = default)
         {
             error = API_Error.NO_ERROR;
+            IsPortOpen = true;
+            ClearPortBuffers();
             return true;
         }
 
@@ -114,7 +116,8 @@ namespace TalleZa
         }
         public override void ClearPortBuffers()
         {
-            _ = this._incoming.Reader.ReadAllAsync();
+            while (this._incoming.Reader.TryRead(out _)) { }
+            _bytes.Clear();
         }
         public Dictionary<string, StreamingDataPacket> streamingInfoBlock;
         public string DebugReadJson(out API_Error error)

@@ -28,7 +28,7 @@ namespace TalleZa
             {
                 ReadTimeout = 500,
                 WriteTimeout = 500,
-                BaudRate = 9600,
+                BaudRate = baudRate,
                 Parity = Parity.None,
                 DataBits = 8,
                 StopBits = StopBits.One
@@ -132,7 +132,6 @@ namespace TalleZa
             {
                 _mutex.WaitOne();
                 _serialPort.Write(data.ToArray(), 0, data.Length);
-                _mutex.ReleaseMutex();
             }
             catch (IOException)
             {
@@ -141,6 +140,10 @@ namespace TalleZa
             catch (Exception)
             {
                 return API_Error.BAD_COMMUNICATION;
+            }
+            finally
+            {
+                _mutex.ReleaseMutex();
             }
             return API_Error.NO_ERROR;
         }

@@ -122,13 +122,15 @@ namespace TalleZa
             error = API_Error.NO_ERROR;
             _cts?.Cancel();
             _client?.Close();
+            _client = new TcpClient();
             IsPortOpen = false;
-            return IsPortOpen;
+            return true;
         }
 
         public override void ClearPortBuffers()
         {
-            _stream.FlushAsync(_cts.Token).ConfigureAwait(false);
+            while (IsPortOpen && _stream.DataAvailable)
+                _stream.Read(new byte[4096]);
         }
     }
 }

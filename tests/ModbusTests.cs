@@ -29,7 +29,7 @@ namespace Tests
             Assert.True(_device.Saw("Modbus unit 0 function 16 address 1 count 1 data 0500"));
             Assert.True(_device.Saw("Modbus unit 0 function 16 address 16 count 1 data 0400"));
             api.SendCommand((byte)5, 3.0f);
-            Assert.True(_device.Saw("Modbus unit 0 function 16 address 1 count 1 data 0503"));
+            Assert.True(_device.Saw("Modbus unit 0 function 16 address 1 count 3 data 050000404000"));
 
             const string json = "{\"Info\":{\"serialNumber\":\"M\"},\"Commands\":{\"a\":1},\"Settings\":{\"b\":2},\"Linearisation__h_\":{\"c\":3},\"StreamInfo\":{}}";
             Assert.True(api.ParseJsonStringToJson(json, out _));
@@ -43,6 +43,15 @@ namespace Tests
             api.ClosePort(DisconnectReason.ManualDisconnect);
             Assert.True(_device.Saw("Modbus unit 0 function 16 address 1 count 1 data FF00"));
             Assert.DoesNotContain(_device.Lines, line => line.Contains("wrong CRC"));
+        }
+
+        [Fact]
+        public void ARequestThatFailsThrowsItsOwnError()
+        {
+            var api = new EvneRexAPI(Port, Channel.CreateUnbounded<Packet>(), transportProtocol: TransportProtocol.Serial);
+            _device.Dispose();
+
+            Assert.Throws<ObjectDisposedException>(() => api.SendCommand((byte)4));
         }
     }
 }

@@ -67,11 +67,9 @@ namespace TalleZa
             catch (Exception ex)
             {
                 _logger?.LogError(ex.Message);
+                Console.WriteLine("Error during ProcessCommand");
+                throw;
             }
-
-            Console.WriteLine("Error during ProcessCommand");
-            Console.ReadKey(true);
-            return null;
         }   
 
         private Span<byte> ProcessCommand(ModbusPackage modbusPackage)
@@ -79,7 +77,7 @@ namespace TalleZa
             switch (modbusPackage.mfc)
             {
                 case ModbusFunctionCode.ReadCoils:
-                    return _client.ReadCoils(0x00, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
+                    return _client.ReadCoils((int)modbusPackage.unitIdentifier, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
                 case ModbusFunctionCode.ReadDiscreteInputs:
                     return _client.ReadDiscreteInputs((int)modbusPackage.unitIdentifier, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
                 case ModbusFunctionCode.ReadHoldingRegisters:
@@ -197,8 +195,8 @@ namespace TalleZa
             {
                 mfc = ModbusFunctionCode.WriteMultipleRegisters,
                 startingAddress = 0x1,
-                data = [command, (byte)value],
-                quantitiy = 2,
+                data = [command, .. BitConverter.GetBytes(value)],
+                quantitiy = 5,
             };
             return CreateCommandPackage(mp);
         }

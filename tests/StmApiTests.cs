@@ -57,6 +57,21 @@ namespace Tests
             Assert.Equal("EVX-0001", _api.GetJsonElementByPropertyName("serialNumber"));
             Assert.Equal(API_Error.WRONG_BYTES, _api.SendOPCode(OPCode.COMMAND));
             Assert.Equal(API_Error.NO_ERROR, _api.SendOPCode(OPCode.KEEP_ALIVE));
+            Assert.Equal(API_Error.NO_BYTES, _api.SendOPCode(OPCode.CLOSE));
+        }
+
+        [Fact]
+        public void SendOPCodeWaitsForTheKeepAliveExchange()
+        {
+            for (int round = 0; round < 10; round++)
+            {
+                var api = new STM_API(Port, CommunicationProtocol.brasaRo, TransportProtocol.Serial);
+                Assert.Equal(API_Error.NO_ERROR, api.OpenPort(out _));
+                Assert.True(api.Connect(true, out _));
+                for (int i = 0; i < 20; i++)
+                    Assert.Equal(API_Error.NO_ERROR, api.SendOPCode(OPCode.SEND_JSON));
+                api.ClosePort(out _);
+            }
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace TalleZa
 
             if (!result.IsValid) return false;
 
-            _jsonManager.ByteArray2JSON(buffer, out error);
+            if (!_jsonManager.ByteArray2JSON(buffer, out error)) return false;
             #endregion
 
             if (keepAliveEnabled)

@@ -61,7 +61,8 @@ namespace TalleZa
             if (!validationResult.IsValid)
                 return false;
 
-            _jsonManager.ByteArray2JSON(jsonReceived, out error);
+            if (!_jsonManager.ByteArray2JSON(jsonReceived, out error))
+                return false;
             if (keepAliveEnabled)
             {
                 StartKeepAlive();
@@ -108,10 +109,15 @@ namespace TalleZa
             API_Error error = API_Error.NO_ERROR;
                 LoggerService.LogMessage(LogLevel.Information, "Sending OPCode " + opc.ToString());
 
+            _mutex.WaitOne();
+            try
+            {
             if (_transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(opc)) != API_Error.NO_ERROR)
                 return API_Error.BAD_COMMUNICATION;
       
             byte[] recv = _transportProtocol.ReadExactly(3, out error);
+            if (!EvneRexAPI_ErrorHandler.Check(new[] { recv.Length > 2 }, new[] { API_Error.NO_BYTES }, out error).IsValid)
+                return error;
 
             OPCode resultOpcode = _communicationProtocol.RequestResponses[opc];
             if (recv[0] != (byte)resultOpcode)
@@ -139,6 +145,11 @@ namespace TalleZa
                         break;
                 }
             return error;
+            }
+            finally
+            {
+                _mutex.ReleaseMutex();
+            }
         }
 
         /// <summary>

@@ -55,6 +55,9 @@ namespace Tests
         public void EditsOfOneChannelReachTheDevice()
         {
             Assert.True(_api.UpdateSingularSetting("carrierAmplitude__ch2_", [3.25], Channel2));
+            Assert.True(_api.UpdateLinearisation([new("numberOfCalibrationPoints", [30.0], [SettingTag.Visible], SettingCardinality.Singular)], out _, Channel2));
+            Assert.Equal(30.0, Value(_api.GetLinearisationTables(out _, Channel2), "numberOfCalibrationPoints"));
+            Assert.Equal("30", _api.GetJsonElementByPropertyName("numberOfCalibrationPoints", Channel2));
             List<Setting> settings = _api.GetSettings(out _, Channel1);
             settings.Single(s => s.Name == "carrierAmplitude__ch1_").SelectedItem = 1.75;
             Assert.True(_api.SetSettings(settings, out _, Channel1));

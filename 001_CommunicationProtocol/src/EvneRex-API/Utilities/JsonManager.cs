@@ -617,14 +617,15 @@ namespace TalleZa
         public string GetLinearisationDataAsString(out API_Error error)
         {
             ValidationResult validationResult = EvneRexAPI_ErrorHandler.Check(
-                                              new bool[] { _linearisationData != null },
+                                              new bool[] { _root != null },
                                               new API_Error[] { API_Error.JSON_NULL },
                                               out error);
+            if (!validationResult.IsValid)
+                return "";
 
-            JsonObject root = new JsonObject
-            {
-                { "Linearisation__h_", _root["Linearisation__h_"].AsObject().DeepClone() }
-            };
+            JsonObject root = new JsonObject();
+            foreach (var section in _root.Where(section => section.Key.StartsWith("Linearisation__h_")))
+                root.Add(section.Key, section.Value.DeepClone());
 
             return validationResult.IsValid ? root.ToJsonString() : "";
         }
@@ -1066,7 +1067,7 @@ namespace TalleZa
         /// </summary>
         /// <param name="settingsNew"></param>
         /// <returns></returns>
-        public bool UpdateLinearisation(List<Setting> settingsNew, out API_Error error)
+        public bool UpdateLinearisation(List<Setting> settingsNew, out API_Error error, ElectronicsChannel channel = ElectronicsChannel.Single)
         {
             ValidationResult validationResult = EvneRexAPI_ErrorHandler.Check(
                                               new bool[] { 
@@ -1081,7 +1082,9 @@ namespace TalleZa
 
             if (validationResult.IsValid)
             {
-                UpdateJsonEntry(settingsNew, "Linearisation__h_", out error);
+                string objectReferenceName = IsMultiChannel() ? "Linearisation__h_ch" + (int)channel + "_" : "Linearisation__h_";
+                UpdateJsonEntry(settingsNew, objectReferenceName, out error);
+                _linearisationData[objectReferenceName] = settingsNew;
             }
 
             return validationResult.IsValid;

@@ -576,9 +576,9 @@ namespace TalleZa
         /// <param name="settings"></param>
         /// <param name="error"></param>
         /// <returns></returns>
-        public bool UpdateLinearisation(List<Setting> settings,out API_Error error)
+        public bool UpdateLinearisation(List<Setting> settings,out API_Error error, ElectronicsChannel channel = ElectronicsChannel.Single)
         {
-            return _jsonManager.UpdateLinearisation(settings, out error);
+            return _jsonManager.UpdateLinearisation(settings, out error, channel);
         }
 
         /// <summary>

@@ -15,6 +15,7 @@ namespace Tests
         public void SetupNeedsAPortAndTerminateNeedsASetup()
         {
             Assert.Equal(API_Error.REQUEST_DENIED, _api.TerminateConnection());
+            Assert.Equal(API_Error.PORT_CLOSED, _api.SendCommand("setEndOfRange", 1.0f));
             Assert.Equal(API_Error.EMPTY_PARAMETER, _api.Setup(""));
             Assert.Equal(API_Error.NO_ERROR, _api.Setup(Port));
             Assert.Equal(API_Error.NO_ERROR, _api.TerminateConnection());
@@ -52,6 +53,7 @@ namespace Tests
             Assert.Equal(API_Error.NO_ERROR, _api.SendCommand(Payload.SetCalibrationPoint, 1.0f));
             Assert.True(_api.SendCommand((byte)16));
             Assert.False(_api.SendCommand("noSuchCommand"));
+            Assert.Equal(API_Error.COMMAND_MALFORMED, _api.SendCommand("noSuchCommand", 1.0f));
 
             Assert.True(_api.UpdateJson("switchingOutput1Hysteresis", [0.3]));
             Assert.False(_api.UpdateJson("noSuchSetting", [0.3]));

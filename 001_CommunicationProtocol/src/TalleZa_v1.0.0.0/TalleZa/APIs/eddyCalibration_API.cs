@@ -195,10 +195,12 @@ namespace TalleZa
         {
             ValidationResult check = EvneRexAPI_ErrorHandler.Check(new[]
             {
-                command != ""
+                command != "",
+                _setup
             }, new[]
             {
-                API_Error.EMPTY_PARAMETER
+                API_Error.EMPTY_PARAMETER,
+                API_Error.PORT_CLOSED
             });
             if (check.IsValid && _setup)
             {
@@ -210,7 +212,7 @@ namespace TalleZa
                         return _evneRexAPI.SendCommand(command, value, ElectronicsChannel.Single);
                     }
                 }
-                return API_Error;
+                return API_Error == API_Error.NO_ERROR ? API_Error.COMMAND_MALFORMED : API_Error;
             }
             return check.Errors[0];
         }

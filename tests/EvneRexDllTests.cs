@@ -51,9 +51,9 @@ namespace Tests
 
             byte* range = stackalloc byte[8];
             Assert.Equal(8, getRange(Port, range, 4));
-            Assert.True(setRange(Port, 2, 22));
-            Assert.Equal(2, getRange(Port, range, 8));
-            Assert.Equal([2, 22], new[] { range[0], range[1] });
+            Assert.True(setRange(Port, 2.5f, 22));
+            Assert.Equal(8, getRange(Port, range, 8));
+            Assert.Equal([2.5f, 22], new[] { ((float*)range)[0], ((float*)range)[1] });
         }
 
         [Fact]
@@ -72,6 +72,16 @@ namespace Tests
             Assert.True(_device.Saw("brasaRo opcode 5 with 1 bytes [06]"));
             string[] commands = _device.Lines.Where(line => line.StartsWith("brasaRo opcode 5 ")).ToArray();
             Assert.Equal(["[07]", "[04]", "[0500000040]", "[06]"], commands.Select(line => line.Split(' ')[6]));
+        }
+
+        [Fact]
+        public void AReadThatFailsAfterConnectingStillClosesThePort()
+        {
+            delegate* unmanaged<int, float> getAmplitude = &EvneRexAPI_DLL.GetCarrierAmplitude;
+            using var twoChannels = new StandIn("--serial", "COM72", "--description", Path.Combine(AppContext.BaseDirectory, "TwoChannels.json"));
+
+            Assert.Equal(float.NaN, getAmplitude(72));
+            Assert.True(twoChannels.Saw("brasaRo opcode 255"));
         }
 
         [Fact]

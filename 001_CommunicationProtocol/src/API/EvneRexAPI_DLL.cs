@@ -233,66 +233,75 @@ namespace TalleZa
 
         private static bool SetBooleanSetting(int port, bool newValue, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.SetParameter(cv, [newValue], ElectronicsChannel.Single);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }
         private static bool SetSetting(int port, object[] newValue, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.SetParameter(cv, newValue, ElectronicsChannel.Single);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }
         private static bool GetBooleanSetting(int port, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.GetParameter<bool>(cv);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }
 
         private static float GetFloatSetting(int port, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 float returnValue = testApi.GetParameter<float>(cv);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return float.NaN;
             }
         }
         private static unsafe int GetStringSetting(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 string returnValue = testApi.GetParameter<string>(cv);
                 int requiredLength = Encoding.UTF8.GetByteCount(returnValue) + 1;
 
@@ -311,6 +320,7 @@ namespace TalleZa
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
                 return -1;
             }
@@ -318,9 +328,10 @@ namespace TalleZa
 
         private static unsafe int GetFloatArray(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 float[] returnValue = testApi.GetParameter<float[]>(cv);
                 int requiredLength = 8;
 
@@ -330,14 +341,15 @@ namespace TalleZa
                     return requiredLength;
                 }
 
-                buffer[0] = (byte)returnValue[0];
-                buffer[1] = (byte)returnValue[1];
+                BitConverter.TryWriteBytes(new Span<byte>(buffer, 4), returnValue[0]);
+                BitConverter.TryWriteBytes(new Span<byte>(buffer + 4, 4), returnValue[1]);
 
                 testApi.Disconnect();
-                return 2;
+                return requiredLength;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
                 return -1;
             }
@@ -345,15 +357,17 @@ namespace TalleZa
 
         private static bool SendCommand(int port, ValtetroAPI.ValtetroAPICommand cmd)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.SendCommand(cmd);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }
@@ -372,30 +386,34 @@ namespace TalleZa
         }
         private static bool SendCommand(int port, float position, ValtetroAPI.ValtetroAPICommand cmd)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.SendCommand(cmd, position);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }
 
         private static bool SetNumCalibPoints(int port, int calibPoints, float distance)
         {
+            ValtetroAPI testApi = null;
             try
             {
-                ValtetroAPI testApi = GetApi(port);
+                testApi = GetApi(port);
                 bool returnValue = testApi.SetCalibrationParameters(calibPoints, distance);
                 testApi.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
+                testApi?.Disconnect();
                 return false;
             }
         }

@@ -37,6 +37,7 @@ namespace Tests
             Assert.Equal(API_Error.NO_ERROR, stm.OpenPort(out _));
             Assert.False(stm.Connect(false, out error));
             Assert.Equal(API_Error.COMMAND_MALFORMED, error);
+            File.Delete(description);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace TalleZa
         /// Sets the sampling rate to a given time
         /// </summary>
         /// <param name="rate">Time in ms to wait between sampled</param>
-        public int SetStreamingSmaplingRate(int rate);
+        public int SetStreamingSamplingRate(int rate);
 
         /// <summary>
         /// Sends a opcode for the C++ backends
@@ -127,7 +127,7 @@ namespace TalleZa
         /// Gets the StreamingDictionary
         /// </summary>
         /// <returns>Dictionary of Streaming Informations (not a pointer)</returns>
-        public Dictionary<string, StreamingDataPacket> GetStreamingoDictionary(out API_Error error);
+        public Dictionary<string, StreamingDataPacket> GetStreamingDictionary(out API_Error error);
 
         /// <summary>
         /// Gets the Command Dictionary

@@ -87,18 +87,18 @@ namespace TalleZa
                 case OPCode.INIT:
                 case OPCode.COMMAND:
                     byte[] debugInfo1 = Encoding.ASCII.GetBytes(DebugReadJson(out var err));
-                    byte[] head1 = new byte[] { (byte)OPCode.SEND_JSON, (byte)((uint)debugInfo1.Length & 0xFF), (byte)((uint)debugInfo1.Length >> 8 & 0xFF) };
+                    byte[] head1 = new byte[] { (byte)OPCode.SEND_JSON, (byte)(debugInfo1.Length & 0xFF), (byte)(debugInfo1.Length >> 8 & 0xFF) };
                     PublishReceived(head1);
                     PublishReceived(Encoding.ASCII.GetBytes(DebugReadJson(out err)));
                     break;
                 case OPCode.SEND_JSON:
-                    byte[] head = new byte[] { (byte)OPCode.SEND_JSON, (byte)((uint)(bytes.Length - 3) & 0xFF), (byte)((uint)(bytes.Length - 3) >> 8 & 0xFF) };
+                    byte[] head = new byte[] { (byte)OPCode.SEND_JSON, (byte)((bytes.Length - 3) & 0xFF), (byte)((bytes.Length - 3) >> 8 & 0xFF) };
                     PublishReceived(head);
                     PublishReceived(bytes.Skip(3).ToArray());
                     break;
                 case OPCode.STREAM_PACKET:
                     byte[] package = GetStreamingPackage();
-                    byte[] head2 = new byte[] { (byte)OPCode.STREAM_PACKET, (byte)((uint)package.Length & 0xFF), (byte)((uint)package.Length >> 8 & 0xFF) };
+                    byte[] head2 = new byte[] { (byte)OPCode.STREAM_PACKET, (byte)(package.Length & 0xFF), (byte)(package.Length >> 8 & 0xFF) };
                     PublishReceived(head2);
                     if (package.Length > 0) PublishReceived(package);
                     break;
@@ -144,12 +144,12 @@ namespace TalleZa
             return json;
         }
 
-        DateTime d1 = DateTime.Now;
+        DateTime lastPackageTime = DateTime.Now;
         private byte[] GetStreamingPackage()
         {
             int counter = 0;
             List<byte> result = new List<byte>() { };
-            int diff = Math.Abs(DateTime.Now.Millisecond - d1.Millisecond);
+            int diff = Math.Abs(DateTime.Now.Millisecond - lastPackageTime.Millisecond);
             if (diff > (1000 / samplingRate))
             {
                 diff *= 1000;
@@ -178,7 +178,7 @@ namespace TalleZa
                     }
                     result.AddRange(data);
                 }
-                d1 = DateTime.Now;
+                lastPackageTime = DateTime.Now;
 
                 return result.ToArray();
             }
@@ -186,7 +186,7 @@ namespace TalleZa
                 return new byte[0];
 
         }
-        public int SetStreamingSmaplingRate(int rate)
+        public int SetStreamingSamplingRate(int rate)
         {
             samplingRate = rate;
             return samplingRate;
@@ -196,21 +196,20 @@ namespace TalleZa
             if (!EvneRexAPI_ErrorHandler.Check(new bool[] { _root != null }, new API_Error[] { API_Error.JSON_NULL }, out error, false).IsValid)
                 return null;
             JsonObject? stream_info = _root["StreamInfo"].AsObject();
-            Dictionary<string, StreamingDataPacket> Leaf_strDic_Element = new Dictionary<string, StreamingDataPacket>();
-            string[] names = new string[stream_info.Count];
+            Dictionary<string, StreamingDataPacket> typeMap = new Dictionary<string, StreamingDataPacket>();
             for (int i = 0; i < stream_info.Count; i++)
             {
 
-                JsonObject? Node_JsonObj_Element = stream_info.GetAt(i).Value.AsObject();
+                JsonObject? node = stream_info.GetAt(i).Value.AsObject();
 
-                if (Node_JsonObj_Element == null) continue;
+                if (node == null) continue;
                 string name = "";
                 string unit = "";
                 string type = "";
 
-                if (Node_JsonObj_Element.TryGetPropertyValue("name" + (i + 1).ToString(), out JsonNode? Leaf_JsonNod_Element)) { name = Leaf_JsonNod_Element.GetValue<string>(); };
-                if (Node_JsonObj_Element.TryGetPropertyValue("unit" + (i + 1).ToString(), out JsonNode? Leaf_JsonNod_Element1)) { unit = Leaf_JsonNod_Element1.GetValue<string>(); };
-                if (Node_JsonObj_Element.TryGetPropertyValue("type" + (i + 1).ToString(), out JsonNode? Leaf_JsonNod_Element2)) { type = Leaf_JsonNod_Element2.GetValue<string>(); };
+                if (node.TryGetPropertyValue("name" + (i + 1).ToString(), out JsonNode? nameNode)) { name = nameNode.GetValue<string>(); };
+                if (node.TryGetPropertyValue("unit" + (i + 1).ToString(), out JsonNode? unitNode)) { unit = unitNode.GetValue<string>(); };
+                if (node.TryGetPropertyValue("type" + (i + 1).ToString(), out JsonNode? typeNode)) { type = typeNode.GetValue<string>(); };
 
                 switch (type)
                 {
@@ -221,7 +220,7 @@ namespace TalleZa
                             unit = unit,
                             t = typeof(float),
                         };
-                        Leaf_strDic_Element.Add(name, spFloat);
+                        typeMap.Add(name, spFloat);
                         break;
                     case "int":
                         StreamingDataPacket spInt = new StreamingDataPacket()
@@ -230,7 +229,7 @@ namespace TalleZa
                             unit = unit,
                             t = typeof(int),
                         };
-                        Leaf_strDic_Element.Add(name, spInt);
+                        typeMap.Add(name, spInt);
                         break;
                     case "uint":
                         StreamingDataPacket spUInt = new StreamingDataPacket()
@@ -239,7 +238,7 @@ namespace TalleZa
                             unit = unit,
                             t = typeof(uint),
                         };
-                        Leaf_strDic_Element.Add(name, spUInt);
+                        typeMap.Add(name, spUInt);
                         break;
                     case "bool":
                         StreamingDataPacket spBool = new StreamingDataPacket()
@@ -248,13 +247,12 @@ namespace TalleZa
                             unit = unit,
                             t = typeof(bool),
                         };
-                        Leaf_strDic_Element.Add(name, spBool);
+                        typeMap.Add(name, spBool);
                         break;
                     default: break;
                 }
-                names[i] = name;
             }
-            return Leaf_strDic_Element;
+            return typeMap;
         }
     }
 }

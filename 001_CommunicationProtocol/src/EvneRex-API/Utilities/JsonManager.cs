@@ -290,13 +290,7 @@ namespace TalleZa
 
                 foreach (var (key, valueNode) in infoObject)
                 {
-                    JsonNode node = valueNode;
-                    
-                    var tempKey = key;
-                    var tempVal = node;
-
-                    string str = tempVal.ToString();
-                    _info.Add(tempKey, str);
+                    _info.Add(key, valueNode.ToString());
                 }
 
                 return _info;
@@ -323,8 +317,6 @@ namespace TalleZa
 
             JsonObject obj = _root["StreamInfo"].AsObject();
             Dictionary<string, StreamingDataPacket> typeMap = new Dictionary<string, StreamingDataPacket>();
-
-            string[] names = new string[obj.Count];
 
             for (int i = 0; i < obj.Count; i++)
             {
@@ -372,8 +364,6 @@ namespace TalleZa
                         typeMap.Add(name, boolVal);
                         break;
                 }
-
-                names[i] = name;
             }
 
             return typeMap;
@@ -822,7 +812,6 @@ namespace TalleZa
                             double[] values = new double[entry.Value.AsArray().Count];
                             for (int i = 0; i < values.Length; i++)
                             {
-                                string temp = entry.Value.AsArray()[i].GetValue<double>().ToString() ?? "";
                                 values[i] = entry.Value.AsArray()[i].GetValue<double>();
                             }
 

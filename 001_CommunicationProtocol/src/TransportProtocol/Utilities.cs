@@ -22,15 +22,15 @@ namespace TalleZa
         public FluentModbus.ModbusFunctionCode mfc;
         public byte unitIdentifier, startingAddress;
         public byte[] data;
-        public int quantitiy;
+        public int quantity;
 
         public ModbusPackage() { data = Array.Empty<byte>(); }
-        public ModbusPackage(FluentModbus.ModbusFunctionCode mfc, byte unitIdentifier, byte startingAddress, int quantitiy)
+        public ModbusPackage(FluentModbus.ModbusFunctionCode mfc, byte unitIdentifier, byte startingAddress, int quantity)
         {
             this.mfc = mfc;
             this.unitIdentifier = unitIdentifier;
             this.startingAddress = startingAddress;
-            this.quantitiy = quantitiy;
+            this.quantity = quantity;
             this.data = Array.Empty<byte>();
         }
         public ModbusPackage(FluentModbus.ModbusFunctionCode mfc, byte unitIdentifier, byte startingAddress, byte[] data)

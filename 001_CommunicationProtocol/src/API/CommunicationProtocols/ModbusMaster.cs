@@ -42,7 +42,7 @@ namespace TalleZa
             {
                 address = 0x0;
                 value = 0x0;
-                functionCode = 0x06;
+                functionCode = (byte)ModbusFunctionCode.WriteSingleRegister;
             }
         }
 
@@ -77,25 +77,25 @@ namespace TalleZa
             switch (modbusPackage.mfc)
             {
                 case ModbusFunctionCode.ReadCoils:
-                    return _client.ReadCoils((int)modbusPackage.unitIdentifier, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
+                    return _client.ReadCoils(modbusPackage.unitIdentifier, modbusPackage.startingAddress, modbusPackage.quantity);
                 case ModbusFunctionCode.ReadDiscreteInputs:
-                    return _client.ReadDiscreteInputs((int)modbusPackage.unitIdentifier, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
+                    return _client.ReadDiscreteInputs(modbusPackage.unitIdentifier, modbusPackage.startingAddress, modbusPackage.quantity);
                 case ModbusFunctionCode.ReadHoldingRegisters:
-                    return _client.ReadHoldingRegisters<byte>((int)modbusPackage.unitIdentifier, (int)modbusPackage.startingAddress, modbusPackage.quantitiy);
+                    return _client.ReadHoldingRegisters<byte>(modbusPackage.unitIdentifier, modbusPackage.startingAddress, modbusPackage.quantity);
                 case ModbusFunctionCode.ReadInputRegisters:
-                    return _client.ReadInputRegisters(modbusPackage.unitIdentifier, (ushort)modbusPackage.startingAddress, (ushort)modbusPackage.quantitiy);
+                    return _client.ReadInputRegisters(modbusPackage.unitIdentifier, modbusPackage.startingAddress, (ushort)modbusPackage.quantity);
                 case ModbusFunctionCode.WriteSingleCoil:
                     bool bit = Convert.ToBoolean(modbusPackage.data[0]);
-                    _client.WriteSingleCoil(0x00, (int)modbusPackage.startingAddress, bit);
+                    _client.WriteSingleCoil(0x00, modbusPackage.startingAddress, bit);
                     return null;
                 case ModbusFunctionCode.WriteSingleRegister:
-                    _client.WriteSingleRegister((byte)0x00, (ushort)modbusPackage.startingAddress, modbusPackage.data);
+                    _client.WriteSingleRegister(0x00, modbusPackage.startingAddress, modbusPackage.data);
                     return null;
                 case ModbusFunctionCode.WriteMultipleCoils: 
-                    _client.WriteMultipleCoils(0x00, (int)modbusPackage.startingAddress, modbusPackage.data.Select(b => b != 0).ToArray());
+                    _client.WriteMultipleCoils(0x00, modbusPackage.startingAddress, modbusPackage.data.Select(b => b != 0).ToArray());
                     return null;
                 case ModbusFunctionCode.WriteMultipleRegisters:
-                    _client.WriteMultipleRegisters<byte>(0x00, (int)modbusPackage.startingAddress, modbusPackage.data);
+                    _client.WriteMultipleRegisters<byte>(0x00, modbusPackage.startingAddress, modbusPackage.data);
                     return null;
                 default:
                     break;
@@ -137,7 +137,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.ReadInputRegisters,
                 unitIdentifier = 0x01,
                 startingAddress = 0x0001,
-                quantitiy = quantity
+                quantity = quantity
             };
             return SendModbusCommand(mp);
         }
@@ -149,7 +149,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.ReadCoils,
                 unitIdentifier = 0x01,
                 startingAddress = 0x0001,
-                quantitiy = 0x001,
+                quantity = 0x001,
             };
             return SendModbusCommand(mp);
         }
@@ -161,7 +161,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.ReadHoldingRegisters,
                 unitIdentifier = 0x1,
                 startingAddress = 0x0001,
-                quantitiy = 0x001,
+                quantity = 0x001,
             };
             return SendModbusCommand(mp);
         }
@@ -172,7 +172,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.ReadDiscreteInputs,
                 unitIdentifier = 0x01,
                 startingAddress = 0x0001,
-                quantitiy = 0x001,
+                quantity = 0x001,
             };
             return SendModbusCommand(mp);
         }
@@ -184,7 +184,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.WriteMultipleRegisters,
                 startingAddress = 0x10,
                 data = [command],
-                quantitiy = 1,
+                quantity = 1,
             };
             return CreateCommandPackage(mp);
         }
@@ -196,7 +196,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.WriteMultipleRegisters,
                 startingAddress = 0x1,
                 data = [command, .. BitConverter.GetBytes(value)],
-                quantitiy = 5,
+                quantity = 5,
             };
             return CreateCommandPackage(mp);
         }
@@ -213,7 +213,7 @@ namespace TalleZa
                 mfc = ModbusFunctionCode.WriteMultipleRegisters,
                 startingAddress = 1,
                 data = json,
-                quantitiy = json.Length,
+                quantity = json.Length,
             };
             ProcessCommand(mp);
             return null;

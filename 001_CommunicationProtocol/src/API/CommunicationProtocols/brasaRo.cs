@@ -37,7 +37,7 @@ namespace TalleZa
         {
 
             byte[] bytesFloat = BitConverter.GetBytes(value);
-            byte[] bytes = [0x05, (byte)(1 + bytesFloat.Length), 0x00, command];
+            byte[] bytes = [(byte)OPCode.COMMAND, (byte)(1 + bytesFloat.Length), 0x00, command];
             var result = bytes.Concat(bytesFloat).ToArray();
             return result;
 

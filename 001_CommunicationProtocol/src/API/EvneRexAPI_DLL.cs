@@ -217,97 +217,96 @@ namespace TalleZa
         private static ValtetroAPI GetApi(int port)
         {
             string comPortString = "COM" + (port);
-            ValtetroAPI testApi = new ValtetroAPI();
+            ValtetroAPI api = new ValtetroAPI();
 
-            bool testConnected = testApi.Connect(comPortString);
-            if (!testConnected)
+            if (!api.Connect(comPortString))
             {
                 Console.WriteLine("Connection failed ");
                 return null;
             }
             else
             {
-                return testApi;
+                return api;
             }
         }
 
         private static bool SetBooleanSetting(int port, bool newValue, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.SetParameter(cv, [newValue], ElectronicsChannel.Single);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.SetParameter(cv, [newValue], ElectronicsChannel.Single);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }
         private static bool SetSetting(int port, object[] newValue, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.SetParameter(cv, newValue, ElectronicsChannel.Single);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.SetParameter(cv, newValue, ElectronicsChannel.Single);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }
         private static bool GetBooleanSetting(int port, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.GetParameter<bool>(cv);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.GetParameter<bool>(cv);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }
 
         private static float GetFloatSetting(int port, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                float returnValue = testApi.GetParameter<float>(cv);
-                testApi.Disconnect();
+                api = GetApi(port);
+                float returnValue = api.GetParameter<float>(cv);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return float.NaN;
             }
         }
         private static unsafe int GetStringSetting(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                string returnValue = testApi.GetParameter<string>(cv);
+                api = GetApi(port);
+                string returnValue = api.GetParameter<string>(cv);
                 int requiredLength = Encoding.UTF8.GetByteCount(returnValue) + 1;
 
                 if ((nint)buffer == 0 || bufferSize < requiredLength)
                 {
-                    testApi.Disconnect();
+                    api.Disconnect();
                     return requiredLength;
                 }
 
@@ -315,12 +314,12 @@ namespace TalleZa
 
                 buffer[bytesWritten] = 0;
 
-                testApi.Disconnect();
+                api.Disconnect();
                 return bytesWritten;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
                 return -1;
             }
@@ -328,28 +327,28 @@ namespace TalleZa
 
         private static unsafe int GetFloatArray(int port, byte* buffer, int bufferSize, ValtetroAPI.ConfigurableValue cv)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                float[] returnValue = testApi.GetParameter<float[]>(cv);
+                api = GetApi(port);
+                float[] returnValue = api.GetParameter<float[]>(cv);
                 int requiredLength = 8;
 
                 if ((nint)buffer == 0 || bufferSize < requiredLength)
                 {
-                    testApi.Disconnect();
+                    api.Disconnect();
                     return requiredLength;
                 }
 
                 BitConverter.TryWriteBytes(new Span<byte>(buffer, 4), returnValue[0]);
                 BitConverter.TryWriteBytes(new Span<byte>(buffer + 4, 4), returnValue[1]);
 
-                testApi.Disconnect();
+                api.Disconnect();
                 return requiredLength;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
                 return -1;
             }
@@ -357,17 +356,17 @@ namespace TalleZa
 
         private static bool SendCommand(int port, ValtetroAPI.ValtetroAPICommand cmd)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.SendCommand(cmd);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.SendCommand(cmd);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }
@@ -375,8 +374,8 @@ namespace TalleZa
         {
             try
             {
-                ValtetroAPI testApi = GetApi(port);
-                bool returnValue = testApi.SendCommand(cmd);
+                ValtetroAPI api = GetApi(port);
+                bool returnValue = api.SendCommand(cmd);
                 return returnValue;
             }
             catch (Exception)
@@ -386,34 +385,34 @@ namespace TalleZa
         }
         private static bool SendCommand(int port, float position, ValtetroAPI.ValtetroAPICommand cmd)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.SendCommand(cmd, position);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.SendCommand(cmd, position);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }
 
         private static bool SetNumCalibPoints(int port, int calibPoints, float distance)
         {
-            ValtetroAPI testApi = null;
+            ValtetroAPI api = null;
             try
             {
-                testApi = GetApi(port);
-                bool returnValue = testApi.SetCalibrationParameters(calibPoints, distance);
-                testApi.Disconnect();
+                api = GetApi(port);
+                bool returnValue = api.SetCalibrationParameters(calibPoints, distance);
+                api.Disconnect();
                 return returnValue;
             }
             catch (Exception)
             {
-                testApi?.Disconnect();
+                api?.Disconnect();
                 return false;
             }
         }

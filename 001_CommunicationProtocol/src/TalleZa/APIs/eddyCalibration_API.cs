@@ -81,7 +81,7 @@ namespace TalleZa
                 if (float.TryParse(_evneRexAPI.GetJsonElementByPropertyName(calibrationPointNames[payload], electronicsChannel), CultureInfo.InvariantCulture, out numPoints))
                 {
                     calibPoints = (int)numPoints;
-                    return _evneRexAPI.SendCommand((byte)payload, (float)(int)electronicsChannel) == API_Error.NO_ERROR;
+                    return _evneRexAPI.SendCommand((byte)payload, (int)electronicsChannel) == API_Error.NO_ERROR;
                 }
 
                 return false;
@@ -204,7 +204,7 @@ namespace TalleZa
             });
             if (check.IsValid && _setup)
             {
-                var commands = _evneRexAPI.GetCommands(out var API_Error, ElectronicsChannel.Single);
+                var commands = _evneRexAPI.GetCommands(out var apiError, ElectronicsChannel.Single);
                 foreach (string commandKey in commands.Keys)
                 {
                     if (commandKey == command)
@@ -212,7 +212,7 @@ namespace TalleZa
                         return _evneRexAPI.SendCommand(command, value, ElectronicsChannel.Single);
                     }
                 }
-                return API_Error == API_Error.NO_ERROR ? API_Error.COMMAND_MALFORMED : API_Error;
+                return apiError == API_Error.NO_ERROR ? API_Error.COMMAND_MALFORMED : apiError;
             }
             return check.Errors[0];
         }

@@ -205,9 +205,7 @@ namespace eddyPlotting.Core
         /// </summary>
         public void ResetSeries()
         {
-            var opv = _values;
             SetUpSeries(false);
-            _values = opv;
         }
 
         /// <summary>

@@ -18,5 +18,15 @@ namespace Tests
             Assert.Contains("in classLoggerServiceTests :  The parameter violats the logical rules", log);
             Assert.DoesNotContain("in classLoggerServiceTests :  The parameter handed to the function was empty", log);
         }
+
+        [Fact]
+        public void ErrorsLoggedFromManyThreadsAreAllKept()
+        {
+            Parallel.For(0, 20000, i => LoggerService.LogError("parallel error " + i));
+
+            LoggerService.SaveErrorLogToFile();
+            string log = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "errorLog.txt"));
+            Assert.Equal(20000, log.Split("parallel error ").Length - 1);
+        }
     }
 }

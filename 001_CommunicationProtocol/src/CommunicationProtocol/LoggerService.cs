@@ -65,14 +65,15 @@ namespace TalleZa
             {
                 string date = DateTime.Now.ToString();
                 string msg = date + " - [ " + logLevel.ToString() + " ] at line" + lineNumber + " in class" + classname  + " :  "+ message + " \n";
-                errorMessages.Add(msg);
+                lock (errorMessages) errorMessages.Add(msg);
             }
         }
 
         public static void SaveErrorLogToFile()
         {
             string path = Path.Combine(Directory.GetCurrentDirectory(), "errorLog.txt");
-            string txtString = string.Join(Environment.NewLine,errorMessages);
+            string txtString;
+            lock (errorMessages) txtString = string.Join(Environment.NewLine,errorMessages);
             File.WriteAllText(path, txtString);
 
         }

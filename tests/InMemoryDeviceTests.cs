@@ -57,6 +57,8 @@ namespace Tests
             Assert.InRange(packets.Count, 12, 21);
             Assert.All(packets, p => Assert.Equal(8, p.content.Length));
             Assert.Equal(1, BitConverter.ToSingle(packets[0].content, 4));
+            Assert.Equal(packets.Count, BitConverter.ToSingle(packets[^1].content, 4));
+            Assert.All(packets.Skip(1), p => Assert.InRange(BitConverter.ToUInt32(p.content, 0), 45_000u, 150_000u)); // microseconds since the previous packet
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace TalleZa
 
         public override byte[] ReadExactly(int numberOfBytes, out API_Error error)
         {
-            if (_bytes.Count > 0 && _bytes.Count <= numberOfBytes)
+            if (_bytes.Count > 0 && _bytes.Count >= numberOfBytes)
             {
                 error = API_Error.NO_ERROR;
                 IEnumerable<byte> enumerable = _bytes.Take(numberOfBytes).ToArray();
@@ -47,6 +47,8 @@ namespace TalleZa
                 error = API_Error.NO_ERROR;
                 if (_incoming.Reader.TryRead(out ReadOnlyMemory<byte> data))
                 {
+                    data = _bytes.Concat(data.ToArray()).ToArray(); // bytes left over from an earlier chunk come first
+                    _bytes.Clear();
                     if (data.Length > numberOfBytes)
                     {
                         ReadOnlyMemory<byte> result = data.Slice(0, numberOfBytes);
@@ -139,17 +141,19 @@ namespace TalleZa
             }
             catch (Exception)
             {
+                error = API_Error.JSON_PARSING;
+                streamingInfoBlock = null;
             }
 
             return json;
         }
 
         DateTime lastPackageTime = DateTime.Now;
+        int counter = 0;
         private byte[] GetStreamingPackage()
         {
-            int counter = 0;
             List<byte> result = new List<byte>() { };
-            int diff = Math.Abs(DateTime.Now.Millisecond - lastPackageTime.Millisecond);
+            int diff = (int)(DateTime.Now - lastPackageTime).TotalMilliseconds;
             if (diff > (1000 / samplingRate))
             {
                 diff *= 1000;
@@ -161,7 +165,7 @@ namespace TalleZa
                     {
                         case Type floatType when floatType == typeof(float):
                             float fcounter = counter + 1;
-                            data = item.name.ToLower().Contains("timestamp") ? BitConverter.GetBytes(diff) : BitConverter.GetBytes(fcounter);
+                            data = item.name.ToLower().Contains("timestamp") ? BitConverter.GetBytes((float)diff) : BitConverter.GetBytes(fcounter);
                             break;
                         case Type uintType when uintType == typeof(uint):
                             data = item.name.ToLower().Contains("timestamp") ? BitConverter.GetBytes(diff) : BitConverter.GetBytes(counter);
@@ -179,6 +183,7 @@ namespace TalleZa
                     result.AddRange(data);
                 }
                 lastPackageTime = DateTime.Now;
+                counter++;
 
                 return result.ToArray();
             }

@@ -46,6 +46,7 @@ namespace Tests
             Assert.True(_api.Connect(false, out _));
             Assert.Equal(50, _api.SetStreamingSamplingRate(50));
             Assert.Equal(100, _api.SetStreamingSamplingRate(500));
+            Assert.Equal(1, _api.SetStreamingSamplingRate(0));
             _api.SetStreamingSamplingRate(50);
             bool stopped = false;
 

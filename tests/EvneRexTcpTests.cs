@@ -35,6 +35,21 @@ namespace Tests
         }
 
         [Fact]
+        public void StreamingStopsAndSaysSoWhenTheDeviceGoesAway()
+        {
+            var api = new EvneRexAPI("127.0.0.1:50231", Channel.CreateUnbounded<Packet>(), transportProtocol: TransportProtocol.TCP, communicationProtocol: CommunicationProtocol.brasaRo);
+            Assert.True(api.Connect(false, out _));
+            using var stopped = new ManualResetEventSlim();
+
+            Assert.True(api.StartStreaming((_, _) => stopped.Set(), out _));
+            Thread.Sleep(200);
+            _device.Dispose();
+
+            Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
+            Assert.False(api.isStreaming);
+        }
+
+        [Fact]
         public void ThePortClosesAndOpensAgain()
         {
             var api = new STM_API("127.0.0.1:50231", CommunicationProtocol.brasaRo, TransportProtocol.TCP);

@@ -59,6 +59,12 @@ namespace Tests
             Assert.Equal(1, BitConverter.ToSingle(packets[0].content, 4));
             Assert.Equal(packets.Count, BitConverter.ToSingle(packets[^1].content, 4));
             Assert.All(packets.Skip(1), p => Assert.InRange(BitConverter.ToUInt32(p.content, 0), 45_000u, 150_000u)); // microseconds since the previous packet
+
+            var withoutChannel = new EvneRexAPI("", transportProtocol: TransportProtocol.InMemory);
+            Assert.True(withoutChannel.Connect(false, out _));
+            Assert.False(withoutChannel.StartStreaming((_, _) => { }, out error));
+            Assert.Equal(API_Error.OBJECT_NULL, error);
+            Assert.False(withoutChannel.isStreaming);
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace TalleZa
             }
             LoggerService.LogMessage(LogLevel.Information, "Received correct response to Connect request");
 
-            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { _transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(OPCode.INIT)) == API_Error.NO_ERROR }, new[] { API_Error.WRONG_BYTES });
+            validationResult = EvneRexAPI_ErrorHandler.Check(new[] { _transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(OPCode.INIT)) == API_Error.NO_ERROR }, new[] { API_Error.WRONG_BYTES }, out error);
             if (!validationResult.IsValid)
                 return false;
 

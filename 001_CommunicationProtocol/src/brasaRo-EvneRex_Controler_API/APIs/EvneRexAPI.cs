@@ -73,7 +73,7 @@ namespace TalleZa
             LoggerService.LogMessage(LogLevel.Information, "Received correct response to Connect request");
 
             result = EvneRexAPI_ErrorHandler.Check(checks: new[] { _transportProtocol.Send(_communicationProtocol.CreateOPCodePackage(OPCode.INIT)) == API_Error.NO_ERROR },
-                @throw: new[] { API_Error.WRONG_BYTES });
+                @throw: new[] { API_Error.WRONG_BYTES }, @out: out error);
 
             if (!result.IsValid) return false;
             #endregion
@@ -353,7 +353,7 @@ namespace TalleZa
         // Receives the token and starts the main streaming loop
         public bool StartReadingStream(CancellationToken token, out API_Error error)
         {
-            if (!CanStream())
+            if (!CanStream() || _streamingChannel == null)
             {
                 error = API_Error.OBJECT_NULL;
                 return false;
@@ -388,7 +388,7 @@ namespace TalleZa
         private void Read_Stream(CancellationToken token)
         {
             ValidationResult result = EvneRexAPI_ErrorHandler.Check(checks: new[] { _streamingChannel != null },
-                                         @throw: new[] { API_Error.PORT_CLOSED },
+                                         @throw: new[] { API_Error.OBJECT_NULL },
                                          @out: out API_Error error);
 
 
@@ -472,9 +472,11 @@ namespace TalleZa
                         // Other exceptions my occur if there is a reading problem, closing connection or others.
                         LoggerService.LogError(e.StackTrace);
                         LoggerService.LogError(error.ToString());
-                        return;
+                        break;
                     }
                 }
+                // The loop ended on an error and not on request: streaming has stopped, as StopStreaming would leave it
+                if (!token.IsCancellationRequested) StopStreaming();
                 // This is thrown if the token is canceled using the token.ThrowIfCancellationRequested(), hardware then receives a receive
                 // till end request that it will fail to respond, expiring its timeout, but here we continue to request receive until it expires also
                 // on our side, and we exit with a warning message
@@ -496,7 +498,7 @@ namespace TalleZa
         /// <returns></returns>
         public int SetStreamingSamplingRate(int rate)
         {
-            samplingRate = Math.Min(rate, 100);
+            samplingRate = Math.Clamp(rate, 1, 100);
             return (int)samplingRate;
         }
         #endregion

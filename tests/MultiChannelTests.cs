@@ -74,6 +74,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ValtetroSetsAParameterOnTheChannelItNames()
+        {
+            var valtetro = new ValtetroAPI();
+            Assert.True(valtetro.Connect(Port));
+
+            Assert.True(valtetro.SetParameter(ValtetroAPI.ConfigurableValue.AlarmThreshold, [0.75], Channel2));
+
+            var again = new EvneRexAPI(Port);
+            Assert.True(again.Connect(false, out _));
+            Assert.Equal("0.75", again.GetJsonElementByPropertyName("alarmThreshold", Channel2));
+            Assert.Equal("0.5", again.GetJsonElementByPropertyName("alarmThreshold", Channel1));
+        }
+
+        [Fact]
         public void CalibrationAddressesTheSecondChannel()
         {
             Assert.Equal(API_Error.NO_ERROR, _api.ClosePort(DisconnectReason.ManualDisconnect));

@@ -20,6 +20,7 @@ namespace Tests
             Assert.Equal("1.0.0", _api.GetParameter<string>(ConfigurableValue.Firmware));
             Assert.True(_api.GetParameter<bool>(ConfigurableValue.FactoryLinearization));
             Assert.Equal(1.5f, _api.GetParameter<float>(ConfigurableValue.CarrierAmplitude));
+            Assert.Equal(1000000, _api.GetParameter<int>(ConfigurableValue.CarrierFrequency));
             Assert.Equal([4f, 20f], _api.GetParameter<float[]>(ConfigurableValue.OutputRangeCurrent));
 
             Assert.True(_api.SetParameter(ConfigurableValue.AlarmThreshold, [0.9]));

@@ -122,7 +122,7 @@ namespace TalleZa
                 not null when t == typeof(string) => (T)(object)s,
                 not null when t == typeof(float) => (T)(object)float.Parse(s, CultureInfo.InvariantCulture),
                 not null when t == typeof(float[]) => (T)(object)ParseArray(s),
-                _ => (T)(object)"NoMatchingType"
+                _ => (T)Convert.ChangeType(s, t, CultureInfo.InvariantCulture)
             };
         }
         
@@ -150,7 +150,7 @@ namespace TalleZa
         {
             var s = EvneRexAPI_ErrorHandler.GetDescription(cv);
             
-            if(_evneRexAPI.UpdateSingularSetting(s, value, ElectronicsChannel.Single))
+            if(_evneRexAPI.UpdateSingularSetting(s, value, channel))
                 return _evneRexAPI.SendJson() == API_Error.NO_ERROR;
             
             return false;

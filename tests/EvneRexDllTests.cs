@@ -92,8 +92,10 @@ namespace Tests
             delegate* unmanaged<int, float> getAlarmThreshold = &EvneRexAPI_DLL.GetAlarmThreshold;
             delegate* unmanaged<int, bool> setStartOfRange = &EvneRexAPI_DLL.CommandSetStartOfRange;
             byte* buffer = stackalloc byte[32];
+            new Span<byte>(buffer, 32).Fill((byte)'x');
 
             Assert.Equal(-1, getMacAddress(79, buffer, 32));
+            Assert.Equal(0, buffer[0]);
             Assert.False(getAlarmEnabled(79));
             Assert.Equal(float.NaN, getAlarmThreshold(79));
             Assert.False(setStartOfRange(79));

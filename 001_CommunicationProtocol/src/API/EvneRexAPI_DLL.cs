@@ -320,7 +320,7 @@ namespace TalleZa
             catch (Exception)
             {
                 api?.Disconnect();
-                Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
+                if ((nint)buffer != 0) new Span<byte>(buffer, bufferSize).Clear();
                 return -1;
             }
         }
@@ -349,7 +349,7 @@ namespace TalleZa
             catch (Exception)
             {
                 api?.Disconnect();
-                Encoding.UTF8.GetBytes("", new Span<byte>(buffer, bufferSize));
+                if ((nint)buffer != 0) new Span<byte>(buffer, bufferSize).Clear();
                 return -1;
             }
         }

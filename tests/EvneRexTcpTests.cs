@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Channels;
 using TalleZa;
 using Xunit;
@@ -47,6 +49,36 @@ namespace Tests
 
             Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)));
             Assert.False(api.isStreaming);
+        }
+
+        [Fact]
+        public void KeepAliveGoesOnAfterAWrongAnswer()
+        {
+            // A device that answers the second keep-alive with a deny instead of a keep-alive
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int keepAlives = 0;
+            _ = Task.Run(() =>
+            {
+                using NetworkStream stream = listener.AcceptTcpClient().GetStream();
+                byte[] json = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "debug.txt"));
+                byte[] header = new byte[3];
+                while (true)
+                {
+                    stream.ReadExactly(header);
+                    stream.Write(header[0] == (byte)OPCode.INIT ? [(byte)OPCode.SEND_JSON, (byte)json.Length, (byte)(json.Length >> 8), .. json]
+                                 : ++keepAlives == 2 ? [(byte)OPCode.DENY, 0, 0] : [(byte)OPCode.KEEP_ALIVE, 1, 0]);
+                }
+            });
+            var api = new EvneRexAPI("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, transportProtocol: TransportProtocol.TCP);
+            using var dead = new ManualResetEventSlim();
+            api.ConnectionDead += (_, _) => dead.Set();
+
+            Assert.True(api.Connect(true, out _));
+            Assert.True(dead.Wait(TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => keepAlives == 3, TimeSpan.FromSeconds(10)));
+            api.ClosePort(DisconnectReason.ManualDisconnect);
+            listener.Stop();
         }
 
         [Fact]

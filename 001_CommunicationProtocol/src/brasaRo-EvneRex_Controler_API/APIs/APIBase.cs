@@ -105,7 +105,6 @@ namespace TalleZa
                                     break;
                                 default:
                                     // Starts disconnect procedure
-                                    _mutex.ReleaseMutex();
                                     ConnectionDied();
                                     LoggerService.LogMessage(LogLevel.Information, "Error when trying to send the keep alive OPCode to the hardware");
                                     break;

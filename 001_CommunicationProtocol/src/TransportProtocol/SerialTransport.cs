@@ -15,7 +15,6 @@ namespace TalleZa
     {
         private int timeOut;
 
-        private readonly System.Threading.Mutex _mutex;
         public SerialTransport(string portName,
                                int baudRate,
                                int timeout = 5,
@@ -23,7 +22,6 @@ namespace TalleZa
                 : base("serial:" + portName, log)
         {
             timeOut = timeout;
-            _mutex = new System.Threading.Mutex();
             _serialPort = new SerialPort(portName, baudRate)
             {
                 ReadTimeout = 500,
@@ -130,7 +128,7 @@ namespace TalleZa
                 return result.Errors.First();
             try
             {
-                _mutex.WaitOne();
+                _writeLock.Wait(); // the same lock as SendAsync, so that frames sent both ways don't interleave
                 _serialPort.Write(data.ToArray(), 0, data.Length);
             }
             catch (IOException)
@@ -143,7 +141,7 @@ namespace TalleZa
             }
             finally
             {
-                _mutex.ReleaseMutex();
+                _writeLock.Release();
             }
             return API_Error.NO_ERROR;
         }

@@ -58,9 +58,10 @@ namespace TalleZa
             => _incoming.Writer.TryWrite(data);
 
 
-        // default dispose just completes the incoming pipe
+        // default dispose closes the port and completes the incoming pipe
         public virtual ValueTask DisposeAsync()
         {
+            ClosePort(out _);
             _incoming.Writer.TryComplete();
             return ValueTask.CompletedTask;
         }

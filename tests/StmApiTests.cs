@@ -58,6 +58,12 @@ namespace Tests
             Assert.Equal(API_Error.WRONG_BYTES, _api.SendOPCode(OPCode.COMMAND));
             Assert.Equal(API_Error.NO_ERROR, _api.SendOPCode(OPCode.KEEP_ALIVE));
             Assert.Equal(API_Error.NO_BYTES, _api.SendOPCode(OPCode.CLOSE));
+
+            var quick = new STM_API(Port, CommunicationProtocol.brasaRo, TransportProtocol.Serial, timeout: 2);
+            Assert.Equal(API_Error.NO_ERROR, quick.OpenPort(out _));
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(API_Error.NO_BYTES, quick.SendOPCode(OPCode.CLOSE));
+            Assert.InRange(waited.Elapsed.TotalSeconds, 1.5, 4);
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace TalleZa
     {
         private readonly string _host;
         private readonly int _port;
+        private readonly int _timeout;
 
         private TcpClient? _client;
         private NetworkStream _stream;
@@ -21,11 +22,13 @@ namespace TalleZa
 
         public TcpTransport(string host,
                             int port,
+                            int timeout = 5,
                             ILogger? log = null)
             : base($"tcp:{host}:{port}", log)
         {
             _host = host;
             _port = port;
+            _timeout = timeout;
             _client = new TcpClient();
         }
 
@@ -37,7 +40,7 @@ namespace TalleZa
             {
                 _client.Connect(_host, _port);
                 _stream = _client.GetStream();
-                _stream.ReadTimeout = 5000; // as long as SerialTransport waits for its bytes
+                _stream.ReadTimeout = _timeout * 1000; // as long as SerialTransport waits for its bytes
                 IsPortOpen = true;
             }
             catch (Exception e)

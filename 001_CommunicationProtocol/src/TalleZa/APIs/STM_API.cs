@@ -11,7 +11,7 @@ namespace TalleZa
     public class STM_API : APIBase
     {
         public STM_API(string serialPort, CommunicationProtocol communicationProtocol, TransportProtocol transportProtocol, int timeout = 8, bool debugMode = false) 
-            : base(serialPort, communicationProtocol, transportProtocol) 
+            : base(serialPort, communicationProtocol, transportProtocol, timeout) 
         { }
 
         public bool Connect(bool keepAliveEnabled, out API_Error error)

@@ -37,11 +37,11 @@ namespace TalleZa
         private CancellationTokenSource _tokenSource;
         // End of Class attributes
 
-        protected APIBase(string serialPort, CommunicationProtocol communicationProtocol, TransportProtocol transportProtocol)
+        protected APIBase(string serialPort, CommunicationProtocol communicationProtocol, TransportProtocol transportProtocol, int timeout)
         {
             _mutex = new Mutex();
             _communicationProtocol = CommunicationProtocolFactory.CreateCommunicationProtocol(communicationProtocol, serialPort);
-            _transportProtocol = TransportProtocolFactory.CreateTransportProtocol(transportProtocol, serialPort, 9600);
+            _transportProtocol = TransportProtocolFactory.CreateTransportProtocol(transportProtocol, serialPort, 9600, timeout);
             _jsonManager = new JsonManager();
             ConnectionDead += ConnectionDeadEventInitializer;
         }

@@ -16,7 +16,7 @@ namespace TalleZa
         #region Public setup
 
         public EvneRexAPI(string serialPort, Channel<Packet> channel,  int timeout = 8, bool debugMode = false, TransportProtocol transportProtocol = TransportProtocol.UDP, CommunicationProtocol communicationProtocol = CommunicationProtocol.Modbus) 
-            : base(serialPort, communicationProtocol, transportProtocol)
+            : base(serialPort, communicationProtocol, transportProtocol, timeout)
         {
             ConnectionDead += ConnectionDeadEventInitializer;
             HaveSettingsChangedEvent += HaveSettingsChangedEventInitializer;
@@ -24,7 +24,7 @@ namespace TalleZa
         }
 
         public EvneRexAPI(string serialPort, int timeout = 8, bool debugMode = false, TransportProtocol transportProtocol = TransportProtocol.Serial, CommunicationProtocol communicationProtocol = CommunicationProtocol.brasaRo)
-            : base(serialPort, communicationProtocol, transportProtocol)
+            : base(serialPort, communicationProtocol, transportProtocol, timeout)
         {
             ConnectionDead += ConnectionDeadEventInitializer;
             HaveSettingsChangedEvent += HaveSettingsChangedEventInitializer;

@@ -45,7 +45,7 @@ while (packets.Reader.TryRead(out Packet packet))
     foreach (StreamingDataPacket entry in layout)
     {
         double value = entry.t == typeof(bool) ? packet.content[offset]
-                     : entry.t == typeof(float) ? BitConverter.ToSingle(packet.content, offset)
+                     : entry.t == typeof(float) ? (double)BitConverter.ToSingle(packet.content, offset)
                      : entry.t == typeof(int) ? BitConverter.ToInt32(packet.content, offset)
                      : BitConverter.ToUInt32(packet.content, offset);
         offset += entry.t == typeof(bool) ? 1 : 4;

@@ -193,7 +193,7 @@ namespace TalleZa
         }
         public int SetStreamingSamplingRate(int rate)
         {
-            samplingRate = rate;
+            samplingRate = Math.Max(rate, 1);
             return samplingRate;
         }
         public Dictionary<string, StreamingDataPacket> GetStreamingDictionary(JsonObject? _root, out API_Error error)
